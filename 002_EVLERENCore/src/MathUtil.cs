@@ -52,7 +52,7 @@ namespace EVLEREN.Core
 
         public static double Max4(double a, double b, double c, double d)
         {
-            return Math.Max(Math.Max(a, b), Math.Max(c, d));
+            return System.Math.Max(System.Math.Max(a, b), System.Math.Max(c, d));
         }
 
         /// <summary>
@@ -63,8 +63,8 @@ namespace EVLEREN.Core
         {
             // Normalised wheel-slip cue:
             //   slip = clamp01(|wheelSpeed - carSpeed| / max(0.5, |carSpeed|))
-            double denom = Math.Max(0.5, Math.Abs(carSpeedMs));
-            return Clamp01(Math.Abs((wheelSpeedMs - carSpeedMs) / denom));
+            double denom = System.Math.Max(0.5, System.Math.Abs(carSpeedMs));
+            return Clamp01(System.Math.Abs((wheelSpeedMs - carSpeedMs) / denom));
         }
 
         public static double ShapeEngineTyresThreeStage(double x)
@@ -86,12 +86,12 @@ namespace EVLEREN.Core
                 double n = (x - 0.35) / 0.45;
                 // Example: x=0.575 gives n=0.5 and cosine term 0.5, so the output is 0.25 + 0.275
                 // = 0.525.
-                return 0.25 + 0.55 * (0.5 - 0.5 * Math.Cos(Math.PI * n));
+                return 0.25 + 0.55 * (0.5 - 0.5 * System.Math.Cos(System.Math.PI * n));
             }
             else
             {
                 double n = (x - 0.8) / 0.2;
-                return 0.8 + 0.2 * Math.Pow(n, 0.7);
+                return 0.8 + 0.2 * System.Math.Pow(n, 0.7);
             }
         }
     }

@@ -49,16 +49,16 @@ namespace EVLEREN.Core
         /// </summary>
         public double GetNorm(double value, double floor = 0.00001, double rangeAlpha = 0.02)
         {
-            double delta = Math.Max(0.0, value - _base);
+            double delta = System.Math.Max(0.0, value - _base);
 
             if (delta < _min) _min = delta;
             if (delta > _max) _max = delta;
 
-            double currentRange = Math.Max(floor, _max - _min);
+            double currentRange = System.Math.Max(floor, _max - _min);
             // Range is smoothed so a single spike widens the divisor gradually; _min and _max
             // themselves never contract, so the range only grows until Reset.
             _rangeTracker = MathUtil.Smooth(_rangeTracker, currentRange, rangeAlpha);
-            double stableRange = Math.Max(floor, _rangeTracker);
+            double stableRange = System.Math.Max(floor, _rangeTracker);
 
             return MathUtil.Clamp01(delta / stableRange);
         }
@@ -71,15 +71,15 @@ namespace EVLEREN.Core
         {
             // Because _min and _max are shared with GetNorm, mixing both calls on one instance
             // blends level and change extremes into one range.
-            double delta = Math.Abs(value - _prev);
+            double delta = System.Math.Abs(value - _prev);
             _prev = value;
 
             if (delta < _min) _min = delta;
             if (delta > _max) _max = delta;
 
-            double currentRange = Math.Max(floor, _max - _min);
+            double currentRange = System.Math.Max(floor, _max - _min);
             _rangeTracker = MathUtil.Smooth(_rangeTracker, currentRange, rangeAlpha);
-            double stableRange = Math.Max(floor, _rangeTracker);
+            double stableRange = System.Math.Max(floor, _rangeTracker);
 
             return MathUtil.Clamp01(delta / stableRange);
         }

@@ -3,6 +3,8 @@ using EVLEREN.Core.Models;
 
 namespace EVLEREN.Core.Codec
 {
+    using Math = System.Math;
+
     public sealed class SuspensionEngine
     {
         private readonly SuspensionMotionNormalizer _suspensionMotionNormalizer = new SuspensionMotionNormalizer();

@@ -3,6 +3,8 @@ using EVLEREN.Core.Models;
 
 namespace EVLEREN.Core.Codec
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Converte suspensão bruta em quatro sinais reutilizáveis: movimento útil, oscilação,
     /// energia de impacto e confiança da fonte.

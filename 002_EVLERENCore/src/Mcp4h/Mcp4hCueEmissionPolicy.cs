@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace EVLEREN.Core.Mcp4h
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Throttles cues per key and keeps the last emitted state for each one. The state is not
     /// synchronised, so one instance should be driven from one thread.

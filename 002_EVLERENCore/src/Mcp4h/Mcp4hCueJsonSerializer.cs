@@ -5,6 +5,8 @@ using System.Text;
 
 namespace EVLEREN.Core.Mcp4h
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Converts EVLEREN cue envelopes to the public common cue JSON contract.
     /// This assembly intentionally has no Unity, Unreal, UDP, Direct-Input, UI, file, or network dependencies.

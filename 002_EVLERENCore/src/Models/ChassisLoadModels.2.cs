@@ -1,40 +1,6 @@
 namespace EVLEREN.Core.Models;
 
 /// <summary>
-/// Chassis load estimate for one frame. Magnitude and the per-side values only mean something when
-/// Known is true. A default frame has Known false and every value at 0.
-/// </summary>
-public struct ChassisLoadFrame
-{
-    public bool Known;
-    public double Magnitude;
-    /// <summary>
-    /// The Signed fields hold axis direction. Left, Right, Front and Rear hold the same load split
-    /// per side.
-    /// </summary>
-    public double LateralSigned;
-    public double LongitudinalSigned;
-    public double VerticalSigned;
-    public double Left;
-    public double Right;
-    public double Front;
-    public double Rear;
-
-    /// <summary>
-    /// Direct and derived acceleration confidence are kept apart, so either source can be weighed
-    /// on its own.
-    /// </summary>
-    public double DirectAccelConfidence;
-    public double DerivedAccelConfidence;
-    public double DirectSurgeLoad;
-    public double DirectSwayLoad;
-    public double DirectHeaveLoad;
-    public double SuspensionProof;
-    public double WheelLoadProof;
-    public double SourceConfidence;
-}
-
-/// <summary>
 /// Tyre slip per corner, plus the front and rear aggregates. Source kinds are doubles here, unlike
 /// the int source kinds in WheelMotionFrame.
 /// </summary>

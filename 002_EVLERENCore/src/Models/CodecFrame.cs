@@ -145,9 +145,8 @@ public struct CodecFrame
     public double PowertrainDebugSourceConfidence;
 
     /// <summary>
-    /// The first seventeen chassis load debug fields mirror ChassisLoadFrame; Known is a bool there
-    /// and a double here. The four proof fields after them (Cornering, Braking, Acceleration,
-    /// Compression) have no counterpart in ChassisLoadFrame.
+    /// The twenty-one chassis load debug fields mirror ChassisLoadFrame in order; LoadKnown is a
+    /// bool there and a double here (Known), and the per-side loads drop their Load suffix.
     /// </summary>
     public double ChassisLoadDebugKnown;
     public double ChassisLoadDebugMagnitude;

@@ -1,5 +1,3 @@
-using EVLEREN.Core.Detectors;
-
 namespace EVLEREN.Core.Models
 {
     public struct EvlerenCoreState

@@ -4,6 +4,8 @@ using System.Globalization;
 
 namespace EVLEREN.Core.Setup
 {
+    using Math = System.Math;
+
     public sealed class RigSetupPulseBus
     {
         public double DurationSeconds { get; set; }

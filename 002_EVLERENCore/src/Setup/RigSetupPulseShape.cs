@@ -2,6 +2,8 @@ using System;
 
 namespace EVLEREN.Core.Setup
 {
+    using Math = System.Math;
+
     public static class RigSetupPulseShape
     {
         /// <summary>
