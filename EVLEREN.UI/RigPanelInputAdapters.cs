@@ -135,11 +135,12 @@ namespace EVLEREN.UI
     public static class RigFovInputSurfaceInteractionAdapter
     {
         /// <summary>
-        /// Text edits, toggles and button clicks, selections and slider moves anywhere inside the
-        /// surface reach the matching handler.
+        /// Wires every input inside the surface, each with itself as sender: text boxes report edits
+        /// and, on losing focus, a committed setting; toggles report a committed setting; combo
+        /// boxes their selection and sliders their value.
         /// </summary>
         public static bool TryInstallInputHandlers(
-            UIElement surface,
+            DependencyObject surface,
             TextChangedEventHandler textChanged,
             RoutedEventHandler settingChanged,
             SelectionChangedEventHandler selectionChanged,
@@ -152,12 +153,32 @@ namespace EVLEREN.UI
                 return false;
             }
 
-            surface.AddHandler(TextBoxBase.TextChangedEvent, textChanged);
-            surface.AddHandler(ToggleButton.CheckedEvent, settingChanged);
-            surface.AddHandler(ToggleButton.UncheckedEvent, settingChanged);
-            surface.AddHandler(Selector.SelectionChangedEvent, selectionChanged);
-            surface.AddHandler(RangeBase.ValueChangedEvent, sliderChanged);
-            outcome = "installed";
+            int count = 0;
+            foreach (object item in Inputs(surface))
+            {
+                count++;
+                switch (item)
+                {
+                    case TextBox box:
+                        box.TextChanged += textChanged;
+                        box.LostFocus += settingChanged;
+                        break;
+                    case ToggleButton toggle:
+                        toggle.Click += settingChanged;
+                        break;
+                    case Selector selector:
+                        selector.SelectionChanged += selectionChanged;
+                        break;
+                    case RangeBase range:
+                        range.ValueChanged += sliderChanged;
+                        break;
+                    default:
+                        count--;
+                        break;
+                }
+            }
+
+            outcome = count + " inputs";
             return true;
         }
 
@@ -172,6 +193,19 @@ namespace EVLEREN.UI
             surface.AddHandler(UIElement.PreviewMouseWheelEvent, handler, true);
             outcome = eyeMarker == null ? "inputs" : "inputs; the eye marker has its own wheel handler";
             return true;
+        }
+
+        private static System.Collections.Generic.IEnumerable<object> Inputs(DependencyObject parent)
+        {
+            foreach (object child in LogicalTreeHelper.GetChildren(parent))
+            {
+                yield return child;
+                if (child is DependencyObject node && !(child is TextBox) && !(child is Selector) && !(child is RangeBase))
+                {
+                    foreach (object nested in Inputs(node))
+                        yield return nested;
+                }
+            }
         }
     }
 }

@@ -400,7 +400,7 @@ namespace EVLEREN
             known = false;
             active = false;
 
-            double raw = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.ABSActive);
+            double raw = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.AbsActiveLevel);
             if (double.IsNaN(raw) || double.IsInfinity(raw))
                 return 0.0;
 
@@ -427,7 +427,7 @@ namespace EVLEREN
         {
             known = false;
 
-            double raw = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.ABSEnabled);
+            double raw = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.AbsEnabledLevel);
             if (double.IsNaN(raw) || double.IsInfinity(raw))
                 return 0.0;
 
@@ -441,7 +441,7 @@ namespace EVLEREN
         {
             known = false;
 
-            double raw = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.TractionControlEnabled);
+            double raw = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.TcEnabledLevel);
             if (double.IsNaN(raw) || double.IsInfinity(raw))
                 return 0.0;
 
@@ -498,7 +498,7 @@ namespace EVLEREN
         private static double ReadTCProxy(PluginManager pm)
         {
             // Names vary by game; we try several common candidates.
-            double v = ReadFirstDouble(pm, TelemetrySignalId.TCActive);
+            double v = ReadFirstDouble(pm, TelemetrySignalId.TcProxyLevel);
             if (double.IsNaN(v) || double.IsInfinity(v)) return 0.0;
 
             // Normalize to 0..1 (some games use 0..100 or 0..1000)

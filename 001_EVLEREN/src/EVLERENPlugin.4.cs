@@ -1,6 +1,5 @@
 using GameReaderCommon;
 using EVLEREN.Core;
-using EVLEREN.Core.Modes;
 using EVLEREN.UI;
 using Newtonsoft.Json;
 using SimHub.Plugins;
@@ -14,9 +13,6 @@ using System.Windows;
 
 namespace EVLEREN
 {
-    [PluginDescription("EVLEREN String Theory Haptics for SimHub. Copyright Dortetec Van Dalnorio.")]
-    [PluginAuthor("Dortetec Van Dalnorio")]
-    [PluginName("EVLEREN")]
     public partial class EVLERENPlugin : IPlugin, IDataPlugin, IWPFSettings, INotifyPropertyChanged
     {
         // =========================================================

@@ -2,12 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Controls;
 using SimHub.Plugins;
-using EVLEREN.Audio;
-using EVLEREN.Config;
-using EVLEREN.Devices;
-using EVLEREN.Telemetry;
 using EVLEREN.UI;
-using EVLEREN.Core.Engine;
 using System.IO;
 
 namespace EVLEREN

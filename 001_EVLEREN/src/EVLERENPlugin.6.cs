@@ -4,23 +4,8 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Threading;
 using GameReaderCommon;
-using EVLEREN.Core.Adapters;
-using EVLEREN.Core.Assist;
-using EVLEREN.Core.Assist.Normalization;
-using EVLEREN.Core.ChassisLoad;
-using EVLEREN.Core.ChassisLoad.Normalization;
-using EVLEREN.Core.Brakes;
-using EVLEREN.Core.RoadFeel;
-using EVLEREN.Core.RoadFeel.Normalization;
 using EVLEREN.Core.Models;
-using EVLEREN.Core.Powertrain;
-using EVLEREN.Core.StAdaptive;
-using EVLEREN.Core.StTensioner;
-using EVLEREN.Core.Suspension;
-using EVLEREN.Core.Suspension.Normalization;
 using EVLEREN.Core.Telemetry;
-using EVLEREN.Core.Tyres;
-using EVLEREN.Core.Tyres.Normalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SimHub.Plugins;
@@ -92,12 +77,12 @@ namespace EVLEREN
             var status = data.NewData;
 
             // RPM
-            var rpmRaw = ReadFirstDouble(pm, TelemetrySignalId.RpmRaw);
+            var rpmRaw = ReadFirstDouble(pm, TelemetrySignalId.EngineRpm);
             var maxRpm = status.MaxRpm;
             // If the status max RPM is below 1000, it is read from the raw lane instead. rpmKnown
             // is decided before the 9000 fallback is applied, so a substituted max never counts as
             // a known RPM.
-            if (maxRpm < 1000) maxRpm = ReadFirstDouble(pm, TelemetrySignalId.MaxRpmRaw);
+            if (maxRpm < 1000) maxRpm = ReadFirstDouble(pm, TelemetrySignalId.EngineMaxRpm);
             var rpmKnown = rpmRaw > 0 && maxRpm > 1000;
             if (maxRpm < 1000) maxRpm = 9000;
             // With the 9000 fallback, 4500 RPM normalises to 0.5. Negative or NaN-free overshoots
@@ -106,8 +91,8 @@ namespace EVLEREN
 
             // Speed
             var speedNorm100 = status.SpeedKmh;
-            var groundSpeedForSpeedKmh = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.GroundSpeedFallback);
-            var velocityMagCore = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.VelocityMag);
+            var groundSpeedForSpeedKmh = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.VehicleSpeedKmh);
+            var velocityMagCore = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.VehicleSpeedMs);
             // Fallback speeds are used only when the reported km/h is below 0.5. Ground speed is
             // tried first, then velocity magnitude times 3.6. Any candidate outside 0.5..400 km/h
             // is ignored and the original value kept.
@@ -174,12 +159,12 @@ namespace EVLEREN
             _brake = Clamp01(status.Brake);
 
             // Wheel loads
-            var loadFL = ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.SuspensionLoadFL);
-            var loadFR = ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.SuspensionLoadFR);
-            var loadRL = ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.SuspensionLoadRL);
-            var loadRR = ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.SuspensionLoadRR);
+            var loadFL = ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.WheelLoadFL);
+            var loadFR = ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.WheelLoadFR);
+            var loadRL = ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.WheelLoadRL);
+            var loadRR = ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.WheelLoadRR);
 
-            var handbrakeRaw = ReadFirstDouble(pm, TelemetrySignalId.Handbrake);
+            var handbrakeRaw = ReadFirstDouble(pm, TelemetrySignalId.HandbrakeInput);
             if (double.IsNaN(handbrakeRaw)) handbrakeRaw = 0;
             // A handbrake reading above 1.01 is taken as a 0..100 percentage and divided by 100.
             // NaN becomes 0 before this test, since the comparison would otherwise let NaN reach
@@ -196,10 +181,10 @@ namespace EVLEREN
             // If the game reports normalized 0..1, convert to °C using a sane fallback
             if (tFl <= 1.0 && tFr <= 1.0 && tRl <= 1.0 && tRr <= 1.0)
             {
-                var t0Fl = ReadFirstDouble(pm, TelemetrySignalId.TyreCoreTempFL);
-                var t0Fr = ReadFirstDouble(pm, TelemetrySignalId.TyreCoreTempFR);
-                var t0Rl = ReadFirstDouble(pm, TelemetrySignalId.TyreCoreTempRL);
-                var t0Rr = ReadFirstDouble(pm, TelemetrySignalId.TyreCoreTempRR);
+                var t0Fl = ReadFirstDouble(pm, TelemetrySignalId.TyreTemperatureFL);
+                var t0Fr = ReadFirstDouble(pm, TelemetrySignalId.TyreTemperatureFR);
+                var t0Rl = ReadFirstDouble(pm, TelemetrySignalId.TyreTemperatureRL);
+                var t0Rr = ReadFirstDouble(pm, TelemetrySignalId.TyreTemperatureRR);
 
                 if (t0Fl > 1.0 || t0Fr > 1.0 || t0Rl > 1.0 || t0Rr > 1.0)
                 {
@@ -220,8 +205,8 @@ namespace EVLEREN
                 }
                 else
                 {
-                    var tSurf0 = ReadFirstDouble(pm, TelemetrySignalId.TyreSurfaceTemp);
-                    var tCorePair0 = ReadFirstDouble(pm, TelemetrySignalId.TyreCoreTempPair);
+                    var tSurf0 = ReadFirstDouble(pm, TelemetrySignalId.TyreTemperatureAverage);
+                    var tCorePair0 = ReadFirstDouble(pm, TelemetrySignalId.TyreTemperatureMaximum);
                     double baseT;
                     if (tCorePair0 > 1.0) baseT = tCorePair0;
                     else if (tSurf0 > 1.0) baseT = tSurf0;
@@ -275,13 +260,13 @@ namespace EVLEREN
             }
 
             // Direct acceleration (used for Surge/Sway/Heave envelopes)
-            var accX = ReadFirstDouble(pm, TelemetrySignalId.LocalAccelerationX);
-            var accY = ReadFirstDouble(pm, TelemetrySignalId.LocalAccelerationY);
-            var accZ = ReadFirstDouble(pm, TelemetrySignalId.LocalAccelerationZ);
+            var accX = ReadFirstDouble(pm, TelemetrySignalId.ChassisAccelerationX);
+            var accY = ReadFirstDouble(pm, TelemetrySignalId.ChassisAccelerationZ);
+            var accZ = ReadFirstDouble(pm, TelemetrySignalId.ChassisAccelerationY);
 
-            var worldAccX = ReadFirstDouble(pm, TelemetrySignalId.WorldAccelerationX);
-            var worldAccY = ReadFirstDouble(pm, TelemetrySignalId.WorldAccelerationY);
-            var worldAccZ = ReadFirstDouble(pm, TelemetrySignalId.WorldAccelerationZ);
+            var worldAccX = ReadFirstDouble(pm, TelemetrySignalId.ChassisAccelerationX);
+            var worldAccY = ReadFirstDouble(pm, TelemetrySignalId.ChassisAccelerationY);
+            var worldAccZ = ReadFirstDouble(pm, TelemetrySignalId.ChassisAccelerationZ);
 
             // Prefer local (car) axis; fall back to world axis if local is zero
             if (Math.Abs(accX) < 0.00001 && Math.Abs(accY) < 0.00001 && Math.Abs(accZ) < 0.00001)
@@ -499,15 +484,15 @@ namespace EVLEREN
             // Slip detection: wheel ground speeds and slip per corner
 
             // Per-wheel slip lanes
-            var fl = Math.Abs(ReadFirstDouble(pm, TelemetrySignalId.WheelSlipFL));
-            var fr = Math.Abs(ReadFirstDouble(pm, TelemetrySignalId.WheelSlipFR));
-            var rl = Math.Abs(ReadFirstDouble(pm, TelemetrySignalId.WheelSlipRL));
-            var rr = Math.Abs(ReadFirstDouble(pm, TelemetrySignalId.WheelSlipRR));
+            var fl = Math.Abs(ReadFirstDouble(pm, TelemetrySignalId.TyreSlipFL));
+            var fr = Math.Abs(ReadFirstDouble(pm, TelemetrySignalId.TyreSlipFR));
+            var rl = Math.Abs(ReadFirstDouble(pm, TelemetrySignalId.TyreSlipRL));
+            var rr = Math.Abs(ReadFirstDouble(pm, TelemetrySignalId.TyreSlipRR));
 
-            var rawSlipFL = Math.Abs(ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.WheelSlipNormalizedFL));
-            var rawSlipFR = Math.Abs(ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.WheelSlipNormalizedFR));
-            var rawSlipRL = Math.Abs(ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.WheelSlipNormalizedRL));
-            var rawSlipRR = Math.Abs(ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.WheelSlipNormalizedRR));
+            var rawSlipFL = Math.Abs(ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.ViperLongSlipFL));
+            var rawSlipFR = Math.Abs(ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.ViperLongSlipFR));
+            var rawSlipRL = Math.Abs(ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.ViperLongSlipRL));
+            var rawSlipRR = Math.Abs(ReadFirstNonZeroDouble(pm, 0.000001, TelemetrySignalId.ViperLongSlipRR));
 
             if (!string.IsNullOrWhiteSpace(CustomSlipProperties))
             {
@@ -530,32 +515,32 @@ namespace EVLEREN
             // lower it.
             rawSlipFL = Math.Max(rawSlipFL, ComputePatchGroundSlip(
                 pm,
-                TelemetrySignalId.WheelPatchVelocityXFL,
-                TelemetrySignalId.WheelPatchVelocityYFL,
-                TelemetrySignalId.WheelPatchVelocityZFL,
-                TelemetrySignalId.WheelDirtLevelFL));
+                TelemetrySignalId.PatchLongitudinalPatchVelocityFL,
+                TelemetrySignalId.PatchLongitudinalGroundVelocityFL,
+                TelemetrySignalId.PatchLateralPatchVelocityFL,
+                TelemetrySignalId.PatchLateralGroundVelocityFL));
             rawSlipFR = Math.Max(rawSlipFR, ComputePatchGroundSlip(
                 pm,
-                TelemetrySignalId.WheelPatchVelocityXFR,
-                TelemetrySignalId.WheelPatchVelocityYFR,
-                TelemetrySignalId.WheelPatchVelocityZFR,
-                TelemetrySignalId.WheelDirtLevelFR));
+                TelemetrySignalId.PatchLongitudinalPatchVelocityFR,
+                TelemetrySignalId.PatchLongitudinalGroundVelocityFR,
+                TelemetrySignalId.PatchLateralPatchVelocityFR,
+                TelemetrySignalId.PatchLateralGroundVelocityFR));
             rawSlipRL = Math.Max(rawSlipRL, ComputePatchGroundSlip(
                 pm,
-                TelemetrySignalId.WheelPatchVelocityXRL,
-                TelemetrySignalId.WheelPatchVelocityYRL,
-                TelemetrySignalId.WheelPatchVelocityZRL,
-                TelemetrySignalId.WheelDirtLevelRL));
+                TelemetrySignalId.PatchLongitudinalPatchVelocityRL,
+                TelemetrySignalId.PatchLongitudinalGroundVelocityRL,
+                TelemetrySignalId.PatchLateralPatchVelocityRL,
+                TelemetrySignalId.PatchLateralGroundVelocityRL));
             rawSlipRR = Math.Max(rawSlipRR, ComputePatchGroundSlip(
                 pm,
-                TelemetrySignalId.WheelPatchVelocityXRR,
-                TelemetrySignalId.WheelPatchVelocityYRR,
-                TelemetrySignalId.WheelPatchVelocityZRR,
-                TelemetrySignalId.WheelDirtLevelRR));
-            rawSlipFL = Math.Max(rawSlipFL, ComputeGripFractionSlip(pm, TelemetrySignalId.WheelTireForceContactPatchXFL));
-            rawSlipFR = Math.Max(rawSlipFR, ComputeGripFractionSlip(pm, TelemetrySignalId.WheelTireForceContactPatchXFR));
-            rawSlipRL = Math.Max(rawSlipRL, ComputeGripFractionSlip(pm, TelemetrySignalId.WheelTireForceContactPatchXRL));
-            rawSlipRR = Math.Max(rawSlipRR, ComputeGripFractionSlip(pm, TelemetrySignalId.WheelTireForceContactPatchXRR));
+                TelemetrySignalId.PatchLongitudinalPatchVelocityRR,
+                TelemetrySignalId.PatchLongitudinalGroundVelocityRR,
+                TelemetrySignalId.PatchLateralPatchVelocityRR,
+                TelemetrySignalId.PatchLateralGroundVelocityRR));
+            rawSlipFL = Math.Max(rawSlipFL, ComputeGripFractionSlip(pm, TelemetrySignalId.GripFractionFL));
+            rawSlipFR = Math.Max(rawSlipFR, ComputeGripFractionSlip(pm, TelemetrySignalId.GripFractionFR));
+            rawSlipRL = Math.Max(rawSlipRL, ComputeGripFractionSlip(pm, TelemetrySignalId.GripFractionRL));
+            rawSlipRR = Math.Max(rawSlipRR, ComputeGripFractionSlip(pm, TelemetrySignalId.GripFractionRR));
             _directSlipFrontIntensity = Clamp01(0.5 * (rawSlipFL + rawSlipFR));
             _directSlipRearIntensity = Clamp01(0.5 * (rawSlipRL + rawSlipRR));
 
@@ -633,7 +618,7 @@ namespace EVLEREN
             // The ground speed lane is re-read only when the cleaned speed is 0. Because the
             // earlier clamp already floors speed at 0, negative values never reach this point.
             if (speedKmhFallbackNoAccel <= 0)
-                speedKmhFallbackNoAccel = ReadFirstDouble(pm, TelemetrySignalId.GroundSpeedFallback);
+                speedKmhFallbackNoAccel = ReadFirstDouble(pm, TelemetrySignalId.VehicleSpeedKmh);
 
             // Wheel speed vs ground speed: 40 km/h difference => slip 1
             var slipFL_ground = (wheelSpeedFLKmh > 0.01 && speedKmhFallbackNoAccel > 0.01) ? Math.Abs(wheelSpeedFLKmh - speedKmhFallbackNoAccel) / 40.0 : 0.0;
@@ -875,11 +860,11 @@ namespace EVLEREN
             _brakeLockFront = Clamp01(_coreBrakeOut.AbsLockFront);
             _brakeLockRear = Clamp01(_coreBrakeOut.AbsLockRear);
 
-            var steer = ReadFirstDouble(pm, TelemetrySignalId.Steer);
+            var steer = ReadFirstDouble(pm, TelemetrySignalId.SteeringInput);
             // The fallback steering lane is used only when the primary reading is effectively
             // zero. A genuine centred wheel therefore also reads the fallback lane.
             if (Math.Abs(steer) < 1e-8)
-                steer = ReadFirstDouble(pm, TelemetrySignalId.SteeringWheelAngleFallback);
+                steer = ReadFirstDouble(pm, TelemetrySignalId.SteeringAngle);
 
             var telemetryFrame = new TelemetryFrame
             {
@@ -1087,15 +1072,15 @@ namespace EVLEREN
             }
 
             // ======================= POWERTRAIN =======================
-            var clutchSignalNow = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.ClutchEngaged);
+            var clutchSignalNow = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.ClutchPosition);
             // Clutch lanes that read NaN or infinity count as unknown, and their levels become 0.
             var clutchKnown = !double.IsNaN(clutchSignalNow) && !double.IsInfinity(clutchSignalNow);
             var clutchLevel = Clamp01(clutchKnown ? clutchSignalNow : 0.0);
 
-            var clutchSlipSignalNow = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.ClutchSlipDrivetrain);
+            var clutchSlipSignalNow = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.ClutchSlipLevel);
             var clutchSlipKnown = !double.IsNaN(clutchSlipSignalNow) && !double.IsInfinity(clutchSlipSignalNow);
 
-            var clutchOverheatSignalNow = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.ClutchOverheated);
+            var clutchOverheatSignalNow = ReadFirstDoubleOrNaN(pm, TelemetrySignalId.ClutchOverheatedLevel);
             var clutchOverheatedKnown = !double.IsNaN(clutchOverheatSignalNow) && !double.IsInfinity(clutchOverheatSignalNow);
 
             _clutch = clutchLevel;

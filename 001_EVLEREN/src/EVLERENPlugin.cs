@@ -15,9 +15,7 @@ using GameReaderCommon;
 using Microsoft.Win32;
 using EVLEREN.Core.Codec;
 using EVLEREN.Core.Models;
-using EVLEREN.Core.Outputs;
 using Newtonsoft.Json;
-using EVLEREN.Core.Utilities;
 using EVLEREN.UI;
 using SimHub.Plugins;
 

@@ -65,7 +65,7 @@ namespace EVLEREN
 
         private void ShowRigFloatingNavHintWithoutCrosshairFallback(System.Windows.Input.MouseButtonEventArgs args, string text)
         {
-            ShowRigFloatingNavHint(args, text, allowCrosshairFallback: false);
+            ShowRigFloatingNavHint(args, text, isBlankSpaceHint: false);
         }
 
         private sealed class PulvisMappingSummary

@@ -198,7 +198,7 @@ namespace EVLEREN
             // is still notified and the profile strip bindings are still refreshed below.
             try
             {
-                RefreshD7RigViewFromSettings(refreshContactPatchPreview: true);
+                RefreshD7RigViewFromSettings(recaptureVisibleStoredValues: true);
                 // The FOV is recomputed only while the FOV view is shown, and the visuals are
                 // updated after the recompute so they draw the new values.
                 if (_rigFovViewVisible)
@@ -234,9 +234,9 @@ namespace EVLEREN
 
             try
             {
-                // A rig panel slider refreshes the rig view without rebuilding the contact patch
-                // preview; every other slider rebuilds it as well.
-                RefreshD7RigViewFromSettings(refreshContactPatchPreview: !IsD7RigPanelSlider(sender));
+                // A rig panel slider refreshes the rig view without re-capturing the stored values
+                // of the open panel; every other slider re-captures them as well.
+                RefreshD7RigViewFromSettings(recaptureVisibleStoredValues: !IsD7RigPanelSlider(sender));
                 if (_rigFovViewVisible)
                 {
                     Plugin?.ComputeFov();

@@ -20,6 +20,7 @@ using SimHub.Plugins;
 using System.Globalization;
 using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;
+using EVLEREN.Core.Setup;
 
 namespace EVLEREN
 {
@@ -62,6 +63,8 @@ namespace EVLEREN
                         var slider = RigViewGlobalGainRail != null ? RigViewGlobalGainRail.GlobalGainSlider : null;
                         if (slider != null)
                         {
+                            slider.ValueChanged -= AnySliderChanged;
+                            slider.ValueChanged += AnySliderChanged;
                             // These are fresh delegates, but RemoveHandler matches on the same
                             // target and method, so an earlier registration is still removed.
                             slider.RemoveHandler(UIElement.PreviewMouseWheelEvent, new MouseWheelEventHandler(RigD7GlobalGainRail_PreviewMouseWheel));
@@ -257,7 +260,7 @@ namespace EVLEREN
                 {
                     foreach (var line in File.ReadAllLines(physicalPath))
                     {
-                        var id = NormalizeSetupAssistantZoneId(line);
+                        var id = RigSetupMappingCsv.NormalizeZoneId(line);
                         if (!string.IsNullOrWhiteSpace(id)) outZones.Add(id);
                     }
                 }
@@ -387,10 +390,10 @@ namespace EVLEREN
                 var lines = File.ReadAllLines(csvPath);
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    var parts = ParseSimpleCsvLineForPluginOverview(lines[i]);
+                    var parts = RigSetupMappingCsv.ParseCsvLine(lines[i]);
                     if (parts.Count < 4) continue;
 
-                    var zone = NormalizeSetupAssistantZoneId(parts[3]);
+                    var zone = RigSetupMappingCsv.NormalizeZoneId(parts[3]);
                     if (string.IsNullOrWhiteSpace(zone)) continue;
 
                     zones.Add(zone);
@@ -423,7 +426,7 @@ namespace EVLEREN
 
             try
             {
-                var normalizedZone = NormalizeSetupAssistantZoneId(zoneId);
+                var normalizedZone = RigSetupMappingCsv.NormalizeZoneId(zoneId);
                 if (string.IsNullOrWhiteSpace(normalizedZone)) return false;
 
                 var folder = GetSetupAssistantDataFolderForPluginOverview();
@@ -433,10 +436,10 @@ namespace EVLEREN
                 var lines = File.ReadAllLines(csv);
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    var parts = ParseSimpleCsvLineForPluginOverview(lines[i]);
+                    var parts = RigSetupMappingCsv.ParseCsvLine(lines[i]);
                     if (parts.Count < 4) continue;
 
-                    var csvZone = NormalizeSetupAssistantZoneId(parts[3]);
+                    var csvZone = RigSetupMappingCsv.NormalizeZoneId(parts[3]);
                     if (!string.Equals(csvZone, normalizedZone, StringComparison.OrdinalIgnoreCase)) continue;
 
                     // The Count checks are always true once parts.Count >= 4 has passed. They only

@@ -17,8 +17,6 @@ namespace EVLEREN
 {
     public partial class EVLERENSettingsControl : UserControl
     {
-        private EVLERENPlugin Plugin { get; }
-
         private static void AppendManualSimHubPriorityShakeItPluginInstancesForPluginOverview(List<string> lines, object manager)
         {
             if (lines == null) return;

@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using EVLEREN.UI;
-using EVLEREN.Mapping;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using SimHub.Plugins;

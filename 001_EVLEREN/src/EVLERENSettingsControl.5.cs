@@ -11,14 +11,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using GameReaderCommon;
-using EVLEREN.Simhub;
 using EVLEREN.UI;
-using EVLEREN.UI.Services;
-using MCPUpdater;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SimHub.Plugins;
+using EVLEREN.Core.Setup;
 
 namespace EVLEREN
 {
@@ -520,10 +518,10 @@ namespace EVLEREN
                 {
                     object entry = child.Value;
                     string effectName = child.Name ?? string.Empty;
-                    string effect = HumanizeSimHubEffectNameForPluginOverview(effectName);
+                    string effect = SimHubProfileText.HumanizeSimHubEffectName(effectName);
                     // The child name is the effect key; ignored profile entries are skipped before
                     // any level is read.
-                    if (IsIgnoredSimHubProfileEffectForPluginOverview(effectName, effect))
+                    if (SimHubProfileText.IsIgnoredSimHubProfileEffect(effectName, effect))
                     {
                         continue;
                     }
@@ -554,7 +552,7 @@ namespace EVLEREN
                             continue;
                         }
 
-                        string spatialization = HumanizeSimHubSpatializationForPluginOverview(spatialChild.Name);
+                        string spatialization = SimHubProfileText.HumanizeSimHubSpatialization(spatialChild.Name);
                         object childMap = GetNamedMemberValueForPluginOverview(spatialChild.Value, "MapsStore");
                         // A spatialization child may itself be the raw maps-store text rather than
                         // an object holding one.

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using EVLEREN.Core;
 using EVLEREN.Core.Setup;
 using EVLEREN.UI;
-using SimHub.Plugins.Styles;
 
 namespace EVLEREN
 {
@@ -30,7 +29,7 @@ namespace EVLEREN
                 // Prefers the descriptor's trimmed display name, then the normalized zone id, then
                 // the raw zone id. The first line of the tooltip is never null.
                 string displayName = string.IsNullOrWhiteSpace(descriptor.DisplayName)
-                    ? NormalizeSetupAssistantZoneId(descriptor.ZoneId)
+                    ? RigSetupMappingCsv.NormalizeZoneId(descriptor.ZoneId)
                     : descriptor.DisplayName.Trim();
                 if (string.IsNullOrWhiteSpace(displayName))
                 {
@@ -129,7 +128,7 @@ namespace EVLEREN
                     return "Right-click : test";
                 }
 
-                string zoneId = NormalizeSetupAssistantZoneId(descriptor.ZoneId);
+                string zoneId = RigSetupMappingCsv.NormalizeZoneId(descriptor.ZoneId);
                 string routeLabel;
                 if (TryGetSetupAssistantMappingRouteForPluginOverview(descriptor.ZoneId, out routeLabel)
                     && !string.IsNullOrWhiteSpace(routeLabel))
@@ -140,7 +139,7 @@ namespace EVLEREN
                     // both sides are normalized before comparing, so spelling differences in the
                     // raw id do not break the match.
                     if (!string.IsNullOrWhiteSpace(zoneId)
-                        && string.Equals(zoneId, NormalizeSetupAssistantZoneId(_lastPluginMappedAudioPulseZoneId), StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(zoneId, RigSetupMappingCsv.NormalizeZoneId(_lastPluginMappedAudioPulseZoneId), StringComparison.OrdinalIgnoreCase)
                         && DateTime.UtcNow.Subtract(_lastPluginMappedAudioPulseUtc).TotalSeconds < 4.0
                         && !string.IsNullOrWhiteSpace(_lastPluginMappedAudioPulseHint))
                     {
@@ -252,8 +251,8 @@ namespace EVLEREN
             {
                 RigSetupZoneDescriptor descriptor = e == null ? null : e.Descriptor;
                 string zoneId = descriptor != null && !string.IsNullOrWhiteSpace(descriptor.ZoneId)
-                    ? NormalizeSetupAssistantZoneId(descriptor.ZoneId)
-                    : (e == null ? string.Empty : NormalizeSetupAssistantZoneId(e.ZoneId));
+                    ? RigSetupMappingCsv.NormalizeZoneId(descriptor.ZoneId)
+                    : (e == null ? string.Empty : RigSetupMappingCsv.NormalizeZoneId(e.ZoneId));
 
                 return TrackBelgianAnthemEasterEggForZone(zoneId, e);
             }
@@ -276,7 +275,7 @@ namespace EVLEREN
             {
                 HideAllSharedRigHoverInfoPanels();
 
-                zoneId = NormalizeSetupAssistantZoneId(zoneId);
+                zoneId = RigSetupMappingCsv.NormalizeZoneId(zoneId);
                 if (string.IsNullOrWhiteSpace(zoneId))
                 {
                     return false;
@@ -434,7 +433,7 @@ namespace EVLEREN
         {
             try
             {
-                string normalizedZoneId = NormalizeSetupAssistantZoneId(zoneId);
+                string normalizedZoneId = RigSetupMappingCsv.NormalizeZoneId(zoneId);
                 if (string.IsNullOrWhiteSpace(normalizedZoneId))
                 {
                     return string.Empty;
@@ -500,7 +499,7 @@ namespace EVLEREN
         {
             try
             {
-                _lastPluginMappedAudioPulseZoneId = NormalizeSetupAssistantZoneId(zoneId);
+                _lastPluginMappedAudioPulseZoneId = RigSetupMappingCsv.NormalizeZoneId(zoneId);
                 _lastPluginMappedAudioPulseHint = string.Empty;
                 _lastPluginMappedAudioPulseUtc = DateTime.UtcNow;
 

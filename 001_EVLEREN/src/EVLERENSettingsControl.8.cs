@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using EVLEREN.UI;
+using EVLEREN.Core.Setup;
 
 namespace EVLEREN {
 	public partial class EVLERENSettingsControl : UserControl {
@@ -654,7 +655,7 @@ private string GetRigPluginHoverSuppressionKey(System.Windows.Controls.Button bu
         if (TryResolveRigSetupZone(button, out zone)
             && zone != null
             && !string.IsNullOrWhiteSpace(zone.ZoneId)) {
-            return NormalizeSetupAssistantZoneId(zone.ZoneId);
+            return RigSetupMappingCsv.NormalizeZoneId(zone.ZoneId);
         }
 
         string key = button.Tag as string;

@@ -5,7 +5,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using EVLEREN.RefinementEngine;
 using EVLEREN.UI;
 
 namespace EVLEREN

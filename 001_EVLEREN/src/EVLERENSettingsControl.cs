@@ -156,6 +156,10 @@ namespace EVLEREN
             // InitializeComponent must run first, because every Install and Initialize call below
             // reaches named XAML elements it creates.
             InitializeComponent();
+            RigOverviewSideChooser = RigOverviewSideChooserControl;
+            RigOverviewChoiceLeft = RigOverviewSideChooserControl.ChoiceLeft;
+            RigOverviewChoiceRight = RigOverviewSideChooserControl.ChoiceRight;
+            AttachLayoutEventHandlers(SettingsDrawerScrollViewer, AdvancedSettingsPanel, AutoLaunchPanel);
             InstallHostLifecycleCleanupHooks();
             InstallRigGlobalRightClickHandlers();
             InstallRigFovInputSurfaceCarrierHandlers();
@@ -372,12 +376,12 @@ namespace EVLEREN
                     // always come from columns 1, 2 and 3.
                     for (int i = 1; i < lines.Length; i++)
                     {
-                        List<string> columns = ParseSimpleCsvLineForPluginOverview(lines[i]);
+                        List<string> columns = RigSetupMappingCsv.ParseCsvLine(lines[i]);
                         if (columns.Count < 4) continue;
 
                         string device = columns.Count > 1 ? (columns[1] ?? string.Empty).Trim() : string.Empty;
                         int channel = ParseSetupAssistantChannelNumber(columns.Count > 2 ? columns[2] : string.Empty);
-                        string zone = NormalizeSetupAssistantZoneId(columns.Count > 3 ? columns[3] : string.Empty);
+                        string zone = RigSetupMappingCsv.NormalizeZoneId(columns.Count > 3 ? columns[3] : string.Empty);
 
                         // A row counts only when it has a device name, a positive channel and a
                         // zone. A channel that parses to zero or below means the row did not
@@ -524,7 +528,7 @@ namespace EVLEREN
             try
             {
                 string route = (routeText ?? string.Empty).Trim();
-                string zone = NormalizeSetupAssistantZoneId(zoneId);
+                string zone = RigSetupMappingCsv.NormalizeZoneId(zoneId);
 
                 if (!string.IsNullOrWhiteSpace(route))
                 {
@@ -542,7 +546,7 @@ namespace EVLEREN
                     {
                         string effectSource = parts[0];
                         string triggeredOutput = parts[1];
-                        string target = NormalizeSetupAssistantZoneId(parts[parts.Length - 1]);
+                        string target = RigSetupMappingCsv.NormalizeZoneId(parts[parts.Length - 1]);
                         return target + " ::: " + triggeredOutput + " on " + effectSource;
                     }
 
@@ -574,7 +578,7 @@ namespace EVLEREN
             {
                 _pulvisPulseStartUtc = DateTime.UtcNow;
                 _pulvisPulseDurationSeconds = Math.Max(0.25, 0.75);
-                _pulvisActiveZoneText = NormalizeSetupAssistantZoneId(zoneId);
+                _pulvisActiveZoneText = RigSetupMappingCsv.NormalizeZoneId(zoneId);
                 _pulvisActiveRouteText = (routeText ?? string.Empty).Trim();
                 // The last zone and route are copied here so the idle panel and title refreshes
                 // keep showing this pulse after it ends.
@@ -615,7 +619,7 @@ namespace EVLEREN
                 // The stored duration is the whole sequence length, not a single note, so anything
                 // reading it spans all notes and gaps.
                 _pulvisPulseDurationSeconds = ComputeBelgianAnthemTotalSeconds();
-                _pulvisActiveZoneText = NormalizeSetupAssistantZoneId(zoneId);
+                _pulvisActiveZoneText = RigSetupMappingCsv.NormalizeZoneId(zoneId);
                 _pulvisActiveRouteText = (routeText ?? string.Empty).Trim();
                 _pulvisLastZoneText = _pulvisActiveZoneText;
                 _pulvisLastRouteText = _pulvisActiveRouteText;
@@ -681,7 +685,7 @@ namespace EVLEREN
         {
             try
             {
-                string displayZone = NormalizeSetupAssistantZoneId(zoneId);
+                string displayZone = RigSetupMappingCsv.NormalizeZoneId(zoneId);
                 PulvisMappingSummary summary = BuildPulvisMappingSummary();
                 if (PulvisPanel != null)
                     PulvisPanel.ShowGestureProgress(string.IsNullOrWhiteSpace(summary.PrimaryLine) ? "Mapped outputs" : summary.PrimaryLine, "Hidden sequence gesture ::: " + Math.Max(1, Math.Min(7, count)).ToString(CultureInfo.InvariantCulture) + "/7" + (string.IsNullOrWhiteSpace(displayZone) ? string.Empty : " on " + displayZone), 0.75);

@@ -44,24 +44,6 @@ namespace EVLEREN
         private double _rigD7PedalPressFullTop;
         private double _rigD7PedalPressFullHeight;
         private int _rigD7PedalPressPhase;
-        internal RotateTransform RigD6SteeringWheelRotate;
-        internal ScaleTransform RigD6ShifterLeverScale;
-        internal RotateTransform RigD6ShifterLeverRotate;
-        internal ScaleTransform RigD6HandbrakeLeverScale;
-        private string _selectedRigZoneLabel;
-        private string _rigTuningState;
-
-        private string _lastRigDetailKey;
-        private string _lastRigDetailLabel;
-        private string _currentRigDetailKey;
-        private string _currentRigDetailLabel;
-        private string _rigForwardDetailKey;
-        private string _rigForwardDetailLabel;
-
-        private string _rigOverviewChoiceLeftKey;
-        private string _rigOverviewChoiceRightKey;
-        private string _rigPluginHoverSuppressedZoneId;
-
         private FrameworkElement RigOverviewSideChooser { get; }
 
         private Button RigOverviewChoiceLeft { get; }

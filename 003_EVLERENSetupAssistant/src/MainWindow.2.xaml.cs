@@ -1247,7 +1247,7 @@ namespace EVLEREN.SetupAssistant
                 // aligned with the recorded proof.
                 if (preferSavedMapping && descriptor != null && !allowManualFallback)
                 {
-                    AudioStatusText.Text = "No saved mapping found for " + FormatZoneDisplayName(descriptor.ZoneId) + ". Use the mapping wizard first.";
+                    AudioStatusText.Text = "No saved mapping found for " + RigSetupMappingCsv.FormatZoneDisplayName(descriptor.ZoneId) + ". Use the mapping wizard first.";
                     return;
                 }
 

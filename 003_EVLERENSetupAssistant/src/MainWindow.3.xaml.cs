@@ -48,7 +48,7 @@ namespace EVLEREN.SetupAssistant
                 List<string> displayNames = new List<string>();
                 foreach (string zoneId in sortedZoneIds)
                 {
-                    displayNames.Add(FormatZoneDisplayName(zoneId));
+                    displayNames.Add(RigSetupMappingCsv.FormatZoneDisplayName(zoneId));
                 }
 
                 if (displayNames.Count <= 5)
@@ -98,7 +98,7 @@ namespace EVLEREN.SetupAssistant
                 List<string> displayNames = new List<string>();
                 foreach (string zoneId in sortedZoneIds)
                 {
-                    displayNames.Add(FormatZoneDisplayName(zoneId));
+                    displayNames.Add(RigSetupMappingCsv.FormatZoneDisplayName(zoneId));
                 }
 
                 return string.Join(Environment.NewLine, displayNames.ToArray());
@@ -122,7 +122,7 @@ namespace EVLEREN.SetupAssistant
                     return string.Empty;
                 }
 
-                return FormatZoneDisplayName(normalized);
+                return RigSetupMappingCsv.FormatZoneDisplayName(normalized);
             }
             catch
             {
@@ -169,7 +169,7 @@ namespace EVLEREN.SetupAssistant
                         // device name.
                         for (int i = 1; i < lines.Length; i++)
                         {
-                            List<string> fields = ParseCsvLine(lines[i]);
+                            List<string> fields = RigSetupMappingCsv.ParseCsvLine(lines[i]);
                             if (fields.Count > 1 && !string.IsNullOrWhiteSpace(fields[1]))
                             {
                                 seenMappedDeviceNames.Add(fields[1].Trim());
@@ -1197,7 +1197,7 @@ namespace EVLEREN.SetupAssistant
                 _guidedAwaitingSameChannelDecision = true;
                 ApplySameChannelDecisionState(true);
 
-                MappingPromptText.Text = "Captured " + FormatZoneDisplayName(descriptor.ZoneId) + " on " + (string.IsNullOrWhiteSpace(_lastProofDeviceName) ? "selected output device" : _lastProofDeviceName) + ", " + target.DisplayName + ". Did anything else move on this same pulse?";
+                MappingPromptText.Text = "Captured " + RigSetupMappingCsv.FormatZoneDisplayName(descriptor.ZoneId) + " on " + (string.IsNullOrWhiteSpace(_lastProofDeviceName) ? "selected output device" : _lastProofDeviceName) + ", " + target.DisplayName + ". Did anything else move on this same pulse?";
                 MappingStatusText.Text = BuildGuidedProgressText();
 
                 if (MappingRepeatButton != null)

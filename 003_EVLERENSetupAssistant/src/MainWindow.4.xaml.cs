@@ -373,7 +373,7 @@ namespace EVLEREN.SetupAssistant
                 int count = 0;
                 foreach (string zoneId in _installedZoneIds)
                 {
-                    string displayName = FormatZoneDisplayName(zoneId);
+                    string displayName = RigSetupMappingCsv.FormatZoneDisplayName(zoneId);
                     if (string.IsNullOrWhiteSpace(displayName)) continue;
                     // Lookups use the formatted display name, not the raw zone id, so the draft
                     // dictionary is keyed by display name despite its field name. Zones whose
@@ -399,7 +399,7 @@ namespace EVLEREN.SetupAssistant
                 {
                     foreach (string zoneId in _installedZoneIds)
                     {
-                        string displayName = FormatZoneDisplayName(zoneId);
+                        string displayName = RigSetupMappingCsv.FormatZoneDisplayName(zoneId);
                         if (string.IsNullOrWhiteSpace(displayName)) continue;
                         // Uses the same display-name key and blank-name skip as
                         // CountMappedInstalledZones, so the remaining list and the mapped count

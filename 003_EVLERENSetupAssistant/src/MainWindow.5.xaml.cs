@@ -11,6 +11,7 @@ using System.Windows.Controls;
 
 
 using EVLEREN.UI.Core;
+using EVLEREN.Core.Setup;
 
 namespace EVLEREN.SetupAssistant
 {
@@ -183,7 +184,7 @@ namespace EVLEREN.SetupAssistant
                 // channel and 3 is the shaker. Column 0 is not read.
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    var fields = ParseCsvLine(lines[i]);
+                    var fields = RigSetupMappingCsv.ParseCsvLine(lines[i]);
                     if (fields.Count < 4)
                     {
                         continue;
@@ -333,7 +334,7 @@ namespace EVLEREN.SetupAssistant
                 }
 
                 string mapsStore = ExtractJsonStringProperty(profileObject, "MapsStore");
-                foreach (var entry in ParseSimHubMapsStore(mapsStore))
+                foreach (var entry in SimHubProfileText.ParseSimHubMapsStore(mapsStore))
                 {
                     // MapsStore indexes are 0-based and the labels are 1-based, so index 0 becomes
                     // channel 1. Only channels 1 to 8 are kept, and a later entry for the same
@@ -351,158 +352,6 @@ namespace EVLEREN.SetupAssistant
             return labels;
         }
 
-        /// <summary>
-        /// MapsStore is a list of items separated by "|". Each item is "index;enabled;level" with
-        /// an optional ";label". Items with fewer than three parts or a non-numeric index are
-        /// dropped.
-        /// </summary>
-        private static List<SimHubMapEntry> ParseSimHubMapsStore(string mapsStore)
-        {
-            var entries = new List<SimHubMapEntry>();
-            try
-            {
-                if (string.IsNullOrWhiteSpace(mapsStore))
-                {
-                    return entries;
-                }
-
-                string[] items = mapsStore.Split('|');
-                foreach (string itemRaw in items)
-                {
-                    string item = itemRaw ?? string.Empty;
-                    string[] parts = item.Split(';');
-                    if (parts.Length < 3)
-                    {
-                        continue;
-                    }
-
-                    int channelIndex;
-                    if (!int.TryParse(parts[0].Trim(), out channelIndex))
-                    {
-                        continue;
-                    }
-
-                    int level;
-                    // A level that is not numeric becomes 0 instead of dropping the entry.
-                    if (!int.TryParse(parts[2].Trim(), out level))
-                    {
-                        level = 0;
-                    }
-
-                    string enabled = parts[1].Trim();
-                    entries.Add(new SimHubMapEntry
-                    {
-                        ChannelIndex = channelIndex,
-                        Enabled = string.Equals(enabled, "1", StringComparison.OrdinalIgnoreCase) ||
-                                  string.Equals(enabled, "true", StringComparison.OrdinalIgnoreCase),
-                        Level = level,
-                        Label = parts.Length > 3 ? parts[3].Trim() : string.Empty
-                    });
-                }
-            }
-            catch
-            {
-            }
-            return entries;
-        }
-
-
-        /// <summary>
-        /// Turns a key into words, e.g. "FrontRear_Left" gives "Front Rear Left". A blank key gives
-        /// "Default".
-        /// </summary>
-        private static string HumanizeSimHubSpatialization(string spatializationKey)
-        {
-            try
-            {
-                string computed = (spatializationKey ?? string.Empty).Trim();
-                if (string.IsNullOrWhiteSpace(computed))
-                {
-                    return "Default";
-                }
-
-                computed = computed.Replace("_", " ").Replace("-", " ").Trim();
-                // Inserts a space only at a lowercase-to-uppercase boundary, so runs of capitals
-                // such as "FL" stay together.
-                computed = System.Text.RegularExpressions.Regex.Replace(computed, "(?<=[a-z])(?=[A-Z])", " ").Trim();
-                return computed;
-            }
-            catch
-            {
-                return spatializationKey ?? string.Empty;
-            }
-        }
-
-        /// <summary>
-        /// Matches on the key and name together, lowercased, so a marker in either one excludes the
-        /// effect.
-        /// </summary>
-        private static bool IsIgnoredSimHubProfileEffect(string effectKey, string effectName)
-        {
-            try
-            {
-                string text = ((effectKey ?? string.Empty) + " " +
-                               (effectName ?? string.Empty)).ToLowerInvariant();
-
-                if (text.Contains("setup assistant")) return true;
-                if (text.Contains("setup-assistant")) return true;
-                if (text.Contains("setupassistant")) return true;
-                if (text.Contains("evleren setup")) return true;
-                if (text.Contains("test pulse")) return true;
-                if (text.Contains("test-pulse")) return true;
-                if (text.Contains("testpulse")) return true;
-
-                return false;
-            }
-            catch
-            {
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// Strips one known prefix and any "Container" text, then splits camel case, e.g.
-        /// "ShakeItBassShakerEngineRpm" gives "Engine Rpm". If nothing is left, the original key is
-        /// returned.
-        /// </summary>
-        private static string HumanizeSimHubEffectName(string effectKey)
-        {
-            try
-            {
-                string computed = (effectKey ?? string.Empty).Trim();
-                // Order matters: only the first matching prefix is removed, so "ShakeItBassShaker"
-                // has to come before "ShakeIt" or "BassShaker" would remain.
-                string[] wrappers = new string[]
-                {
-                    "CustomEffectContainer",
-                    "Localized",
-                    "ShakeItBassShaker",
-                    "ShakeIt"
-                };
-                foreach (var wrapper in wrappers)
-                {
-                    if (computed.StartsWith(wrapper, StringComparison.OrdinalIgnoreCase))
-                    {
-                        computed = computed.Substring(wrapper.Length).Trim();
-                        break;
-                    }
-                }
-                // "Containerdgh" is removed before "Container". Otherwise "dgh" would be left
-                // behind.
-                computed = computed.Replace("Containerdgh", string.Empty).Replace("Container", string.Empty).Trim();
-                computed = System.Text.RegularExpressions.Regex.Replace(computed, "(?<=[a-z])(?=[A-Z])", " ").Trim();
-                if (string.IsNullOrWhiteSpace(computed))
-                {
-                    return effectKey ?? string.Empty;
-                }
-
-                return computed;
-            }
-            catch
-            {
-                return effectKey ?? string.Empty;
-            }
-        }
 
         /// <summary>
         /// Returns the first object value (including its braces) for the property, matched

@@ -186,7 +186,7 @@ public partial class MainWindow : Window
                 // A channel of 0 or less is written as "All", otherwise as "Ch n". This is the
                 // same text TryParseMappingLine expects, so a reloaded row parses back to the same
                 // channel.
-                csvLines.Add(Csv(savedAtUtc) + "," + Csv(rawDevice) + "," + Csv(rawChannel <= 0 ? "All" : "Ch " + rawChannel.ToString(CultureInfo.InvariantCulture)) + "," + Csv(FormatZoneDisplayName(rawShaker)) + "," + Csv(property));
+                csvLines.Add(Csv(savedAtUtc) + "," + Csv(rawDevice) + "," + Csv(rawChannel <= 0 ? "All" : "Ch " + rawChannel.ToString(CultureInfo.InvariantCulture)) + "," + Csv(RigSetupMappingCsv.FormatZoneDisplayName(rawShaker)) + "," + Csv(property));
             }
             File.WriteAllLines(savedPath, csvLines.ToArray());
             return savedPath;
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
             string[] lines = File.ReadAllLines(csvPath);
             for (int i = 1; i < lines.Length; i++)
             {
-                var columns = ParseCsvLine(lines[i]);
+                var columns = RigSetupMappingCsv.ParseCsvLine(lines[i]);
                 if (columns.Count < 4) continue;
                 string device = columns[1];
                 string channel = columns[2];
@@ -321,55 +321,6 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Splits one CSV record into fields, honouring double quotes and doubled quotes inside a
-    /// quoted field, so it reads back what Csv writes. A field holding a line break is not
-    /// supported because each record is read as a single line. Trailing empty fields are kept:
-    /// "a,b," yields three values. Any exception returns whatever fields were collected so far.
-    /// </summary>
-    private static List<String> ParseCsvLine(string line)
-    {
-        List<String> values = new List<String>();
-        try
-        {
-            string current = String.Empty;
-            bool inQuotes = false;
-            for (int i = 0; i < (line ?? String.Empty).Length; i++)
-            {
-                char c = line[i];
-                if (c == '"')
-                {
-                    // Inside quotes a doubled quote stands for one literal quote, so both
-                    // characters are consumed together. A single quote only toggles the quoted
-                    // state and adds no character.
-                    if (inQuotes && i + 1 < line.Length && line[i + 1] == '"')
-                    {
-                        current += "\"";
-                        i++;
-                    }
-                    else
-                    {
-                        inQuotes = !inQuotes;
-                    }
-                }
-                else if (c == ',' && !inQuotes)
-                {
-                    values.Add(current);
-                    current = String.Empty;
-                }
-                else
-                {
-                    current += c.ToString();
-                }
-            }
-            // The last field has no comma after it, so it is added here. An empty line yields one
-            // empty field, never an empty list.
-            values.Add(current);
-        }
-        catch { }
-        return values;
-    }
-
-    /// <summary>
     /// Resolves a zone to a device and channel. It first looks the zone up by its normalized key,
     /// then scans the ordered lines by their zone suffix. It returns false when no line matches,
     /// the line does not parse, or the device name is not among the current audio devices.
@@ -380,7 +331,7 @@ public partial class MainWindow : Window
         target = AudioPulseTarget.All;
         try
         {
-            var normalizedZone = FormatZoneDisplayName(zoneId);
+            var normalizedZone = RigSetupMappingCsv.FormatZoneDisplayName(zoneId);
             string mapLineForZone;
             if (!_draftMappingLinesByZoneId.TryGetValue(normalizedZone ?? String.Empty, out mapLineForZone))
             {
@@ -446,7 +397,7 @@ public partial class MainWindow : Window
             var parts = (line ?? String.Empty).Trim().Split(new[] { " > " }, StringSplitOptions.None);
             if (parts.Length < 3) return false;
             device = parts[0].Trim();
-            zone = FormatZoneDisplayName(parts[parts.Length - 1]);
+            zone = RigSetupMappingCsv.FormatZoneDisplayName(parts[parts.Length - 1]);
             string target = parts[1].Trim();
             if (target.StartsWith("Ch ", StringComparison.OrdinalIgnoreCase))
                 Int32.TryParse(target.Substring(3).Trim(), out channel);
@@ -507,7 +458,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var normalizedZone = FormatZoneDisplayName(zoneId);
+            var normalizedZone = RigSetupMappingCsv.FormatZoneDisplayName(zoneId);
             if (String.IsNullOrWhiteSpace(normalizedZone)) normalizedZone = ExtractZoneFromDraftLine(line);
             if (String.IsNullOrWhiteSpace(normalizedZone)) normalizedZone = "Unknown";
 
@@ -587,7 +538,7 @@ public partial class MainWindow : Window
 
                 string device = parts[0].Trim();
                 string channel = parts[1].Trim();
-                string shakerName = FormatZoneDisplayName(parts[parts.Length - 1]);
+                string shakerName = RigSetupMappingCsv.FormatZoneDisplayName(parts[parts.Length - 1]);
                 string key = device + " > " + channel;
 
                 if (!shakerNamesByDeviceChannel.ContainsKey(key))
@@ -648,7 +599,7 @@ public partial class MainWindow : Window
             var text = (line ?? String.Empty).Trim();
             if (text.Length == 0) return String.Empty;
             var parts = text.Split(new[] { " > " }, StringSplitOptions.None);
-            return parts.Length > 0 ? FormatZoneDisplayName(parts[parts.Length - 1]) : FormatZoneDisplayName(text);
+            return parts.Length > 0 ? RigSetupMappingCsv.FormatZoneDisplayName(parts[parts.Length - 1]) : RigSetupMappingCsv.FormatZoneDisplayName(text);
         }
         catch { return String.Empty; }
     }
@@ -661,47 +612,13 @@ public partial class MainWindow : Window
         if (descriptor == null) return "selected output device > all channels > Unknown";
         string targetText = FormatPulseTargetForMapping(target);
         string device = String.IsNullOrWhiteSpace(deviceName) ? "selected output device" : deviceName.Trim();
-        return device + " > " + targetText + " > " + FormatZoneDisplayName(descriptor.ZoneId);
+        return device + " > " + targetText + " > " + RigSetupMappingCsv.FormatZoneDisplayName(descriptor.ZoneId);
     }
 
     private static string FormatPulseTargetForMapping(AudioPulseTarget target)
     {
         if (target == null || target.IsAll) return "All";
         return "Ch " + target.ChannelNumber.ToString();
-    }
-
-    /// <summary>
-    /// Normalizes zone ids so that keys and CSV text compare equal regardless of input casing. For
-    /// example "backrest.left" becomes "BackRest.left" and "4corner.fl" becomes "4Corner.FL". Only
-    /// the prefix is recased for Backrest and SeatBottom; the 4Corner suffix is uppercased. Names
-    /// not listed are returned trimmed but otherwise unchanged.
-    /// </summary>
-    private static string FormatZoneDisplayName(string zoneId)
-    {
-        try
-        {
-            string zone = (zoneId ?? string.Empty).Trim();
-            if (zone.Length == 0) return string.Empty;
-
-            if (zone.StartsWith("Backrest.", StringComparison.OrdinalIgnoreCase))
-                return "BackRest." + zone.Substring("Backrest.".Length);
-            if (zone.StartsWith("SeatBottom.", StringComparison.OrdinalIgnoreCase))
-                return "SeatBottom." + zone.Substring("SeatBottom.".Length);
-            if (zone.Equals("PedalPlate", StringComparison.OrdinalIgnoreCase))
-                return "PedalPlate";
-            if (zone.Equals("BrakePedal", StringComparison.OrdinalIgnoreCase))
-                return "BrakePedal";
-            if (zone.Equals("ThrottlePedal", StringComparison.OrdinalIgnoreCase))
-                return "ThrottlePedal";
-            if (zone.Equals("ClutchPedal", StringComparison.OrdinalIgnoreCase))
-                return "ClutchPedal";
-            if (zone.Equals("ShifterHandbrake", StringComparison.OrdinalIgnoreCase))
-                return "ShifterHandbrake";
-            if (zone.StartsWith("4Corner.", StringComparison.OrdinalIgnoreCase))
-                return "4Corner." + zone.Substring("4Corner.".Length).ToUpperInvariant();
-            return zone;
-        }
-        catch { return zoneId ?? string.Empty; }
     }
 
     internal Grid RootSurface;

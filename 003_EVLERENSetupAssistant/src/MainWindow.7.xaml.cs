@@ -213,14 +213,6 @@ namespace EVLEREN.SetupAssistant
             }
         }
 
-        private sealed class SimHubMapEntry
-        {
-            public int ChannelIndex;
-            public bool Enabled;
-            public int Level;
-            public string Label;
-        }
-
         private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
 
         private struct StarterMapEntry

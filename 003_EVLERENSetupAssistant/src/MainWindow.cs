@@ -208,8 +208,8 @@ namespace EVLEREN.SetupAssistant
                 AudioPulseTarget target;
                 if (!TryGetMappedPulseRouteForZone(zoneId, out device, out target) || device == null)
                 {
-                    var reason = "Sequence active ::: no saved mapping for " + FormatZoneDisplayName(zoneId);
-                    AudioStatusText.Text = "Hidden pulse skipped: no saved mapping found for " + FormatZoneDisplayName(zoneId) + ".";
+                    var reason = "Sequence active ::: no saved mapping for " + RigSetupMappingCsv.FormatZoneDisplayName(zoneId);
+                    AudioStatusText.Text = "Hidden pulse skipped: no saved mapping found for " + RigSetupMappingCsv.FormatZoneDisplayName(zoneId) + ".";
                     BeginPulseVisualSequenceText("Sequence active", reason);
                     return true;
                 }
@@ -282,7 +282,7 @@ namespace EVLEREN.SetupAssistant
 
                 AudioStatusText.Text = "Hidden pulse on " + playbackDevice.Name + ", all channels.";
 
-                BeginPulseVisualSequence(FormatZoneDisplayName(zoneId), target, playbackDevice);
+                BeginPulseVisualSequence(RigSetupMappingCsv.FormatZoneDisplayName(zoneId), target, playbackDevice);
 
                 // Playback runs asynchronously. This method returns true once the sequence has
                 // started, not when it ends. The result is reported later by the continuations

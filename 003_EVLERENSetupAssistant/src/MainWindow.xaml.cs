@@ -10,6 +10,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using EVLEREN.Core;
 using EVLEREN.SetupAssistant.Audio;
+using EVLEREN.Core.Setup;
 
 namespace EVLEREN.SetupAssistant
 {
@@ -479,7 +480,7 @@ namespace EVLEREN.SetupAssistant
                         // doesn't parse becomes 0, which is then ignored.
                         for (int i = 1; i < csvLines.Length; i++)
                         {
-                            var parts = ParseCsvLine(csvLines[i]);
+                            var parts = RigSetupMappingCsv.ParseCsvLine(csvLines[i]);
                             if (parts.Count < 4)
                                 continue;
 
@@ -702,7 +703,7 @@ namespace EVLEREN.SetupAssistant
                 // The gesture counter is shown clamped to 1..7, so an out-of-range count still
                 // reads as "1/7" to "7/7".
                 if (this.PulseVisualPanel != null)
-                    this.PulseVisualPanel.ShowGestureProgress(string.IsNullOrWhiteSpace(devicesText) ? "Mapped outputs" : devicesText, "Hidden sequence gesture ::: " + Math.Max(1, Math.Min(7, count)).ToString(CultureInfo.InvariantCulture) + "/7" + (string.IsNullOrWhiteSpace(zoneId) ? string.Empty : " on " + FormatZoneDisplayName(zoneId)), 0.75);
+                    this.PulseVisualPanel.ShowGestureProgress(string.IsNullOrWhiteSpace(devicesText) ? "Mapped outputs" : devicesText, "Hidden sequence gesture ::: " + Math.Max(1, Math.Min(7, count)).ToString(CultureInfo.InvariantCulture) + "/7" + (string.IsNullOrWhiteSpace(zoneId) ? string.Empty : " on " + RigSetupMappingCsv.FormatZoneDisplayName(zoneId)), 0.75);
             }
             catch
             {

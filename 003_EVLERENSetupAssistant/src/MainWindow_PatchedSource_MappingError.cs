@@ -20,6 +20,7 @@ using System.Windows.Media;
 using ContextMenu        = System.Windows.Controls.ContextMenu;
 using ContextMenuStrip   = System.Windows.Controls.ContextMenu;
 using ToolStripMenuItem  = System.Windows.Controls.MenuItem;
+using EVLEREN.Core.Setup;
 
 namespace EVLEREN.SetupAssistant
 {
@@ -149,16 +150,16 @@ namespace EVLEREN.SetupAssistant
                 var effectNodes = ParseTopLevelJsonObjects(ExtractJsonObjectProperty(channelSettings, "EffectToChannelsMapStore"));
                 foreach (var effectNode in effectNodes)
                 {
-                    var effectName = HumanizeSimHubEffectName(effectNode.Key);
+                    var effectName = SimHubProfileText.HumanizeSimHubEffectName(effectNode.Key);
                     // The ignore check is given both the raw key and the readable name, so it can
                     // match either form.
-                    if (IsIgnoredSimHubProfileEffect(effectNode.Key, effectName))
+                    if (SimHubProfileText.IsIgnoredSimHubProfileEffect(effectNode.Key, effectName))
                         continue;
 
                     var spatializationNodes = ParseTopLevelJsonObjects(effectNode.Value);
                     foreach (var spatializationNode in spatializationNodes)
                     {
-                        var spatialization = HumanizeSimHubSpatialization(spatializationNode.Key);
+                        var spatialization = SimHubProfileText.HumanizeSimHubSpatialization(spatializationNode.Key);
                         var mapsStore = ExtractJsonStringProperty(spatializationNode.Value, "MapsStore");
                         // Spatialization nodes without a MapsStore add no row at all. An effect
                         // with only such nodes does not appear in the matrix.
@@ -181,7 +182,7 @@ namespace EVLEREN.SetupAssistant
                             routingEntries[entryKey] = existingEntry;
                         }
 
-                        foreach (var mapEntry in ParseSimHubMapsStore(mapsStore))
+                        foreach (var mapEntry in SimHubProfileText.ParseSimHubMapsStore(mapsStore))
                         {
                             // MapsStore channel indexes are zero-based while the Helper uses
                             // channels 1 to 8, so index 0 becomes Ch 1 and index 7 becomes Ch 8.
