@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Win32;
+using EVLEREN.UI;
 
 namespace EVLEREN
 {
@@ -130,7 +131,7 @@ namespace EVLEREN
 
         private void AddRect(double x, double y, double width, double height, string fill, string stroke, double strokeThickness, double radius)
         {
-            var rect = new Rectangle { Width = width, Height = height, RadiusX = radius, RadiusY = radius, Fill = BrushFromHex(fill), Stroke = BrushFromHex(stroke), StrokeThickness = strokeThickness };
+            var rect = new Rectangle { Width = width, Height = height, RadiusX = radius, RadiusY = radius, Fill = EvlerenUiBrushes.BrushFromHex(fill), Stroke = EvlerenUiBrushes.BrushFromHex(stroke), StrokeThickness = strokeThickness };
             Canvas.SetLeft(rect, x);
             Canvas.SetTop(rect, y);
             RigInspectorPreviewCanvas.Children.Add(rect);
@@ -138,7 +139,7 @@ namespace EVLEREN
 
         private void AddEllipse(double x, double y, double width, double height, string fill, string stroke, double strokeThickness)
         {
-            var ellipse = new Ellipse { Width = width, Height = height, Fill = BrushFromHex(fill), Stroke = BrushFromHex(stroke), StrokeThickness = strokeThickness };
+            var ellipse = new Ellipse { Width = width, Height = height, Fill = EvlerenUiBrushes.BrushFromHex(fill), Stroke = EvlerenUiBrushes.BrushFromHex(stroke), StrokeThickness = strokeThickness };
             Canvas.SetLeft(ellipse, x);
             Canvas.SetTop(ellipse, y);
             RigInspectorPreviewCanvas.Children.Add(ellipse);
@@ -150,7 +151,7 @@ namespace EVLEREN
         /// </summary>
         private void AddLine(double x1, double y1, double x2, double y2, string stroke, double strokeThickness)
         {
-            var line = new Line { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = BrushFromHex(stroke), StrokeThickness = strokeThickness, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
+            var line = new Line { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = EvlerenUiBrushes.BrushFromHex(stroke), StrokeThickness = strokeThickness, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
             RigInspectorPreviewCanvas.Children.Add(line);
         }
 
@@ -164,7 +165,7 @@ namespace EVLEREN
             {
                 foreach (var point in points) collection.Add(point);
             }
-            var poly = new Polygon { Fill = BrushFromHex(fill), Stroke = BrushFromHex(stroke), StrokeThickness = strokeThickness, Points = collection };
+            var poly = new Polygon { Fill = EvlerenUiBrushes.BrushFromHex(fill), Stroke = EvlerenUiBrushes.BrushFromHex(stroke), StrokeThickness = strokeThickness, Points = collection };
             RigInspectorPreviewCanvas.Children.Add(poly);
         }
 
@@ -176,20 +177,10 @@ namespace EVLEREN
         private void AddText(string text, double x, double y, double fontSize, string color)
         {
             // A null text becomes an empty label instead of failing.
-            var label = new TextBlock { Text = text ?? string.Empty, FontSize = fontSize, Foreground = BrushFromHex(color) };
+            var label = new TextBlock { Text = text ?? string.Empty, FontSize = fontSize, Foreground = EvlerenUiBrushes.BrushFromHex(color) };
             Canvas.SetLeft(label, x);
             Canvas.SetTop(label, y);
             RigInspectorPreviewCanvas.Children.Add(label);
-        }
-
-        /// <summary>
-        /// An unparsable colour string yields a transparent brush instead of an exception, so a bad
-        /// colour hides one shape but never breaks the drawing of a preview.
-        /// </summary>
-        private static Brush BrushFromHex(string value)
-        {
-            try { return (Brush)new BrushConverter().ConvertFromString(value); }
-            catch { return Brushes.Transparent; }
         }
 
         private void AnySettingChanged(object sender, RoutedEventArgs e)

@@ -42,10 +42,6 @@ namespace EVLEREN.SetupAssistant
         private bool _setupRailExpanded;
         private bool _mappingCompleteOverlayFreshCompletion;
         private bool _setupUpdateAvailable;
-        internal Border MappingCompleteOverlay;
-        internal EvlerenSetupAssistantMappingPanelControl SetupMappingPanel;
-        internal Grid SimHubGuideOverlay;
-        internal Button SetupUpdateButton;
         /// <summary>
         /// Keyed by BuildDeviceOverrideKey, so each output device keeps its own manual channel
         /// count. A device with no entry uses the detected count.

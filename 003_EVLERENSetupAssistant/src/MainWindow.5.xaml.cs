@@ -10,7 +10,6 @@ using System.Linq;
 using System.Windows.Controls;
 
 
-using EVLEREN.UI.Core;
 using EVLEREN.Core.Setup;
 
 namespace EVLEREN.SetupAssistant

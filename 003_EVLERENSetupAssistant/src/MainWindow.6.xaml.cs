@@ -13,16 +13,8 @@ using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using System.Windows.Media;
 using System.Windows.Threading;
-using EVLEREN.Core.Hardware.Audio;
-using EVLEREN.Core.Hardware.Catalog;
-using EVLEREN.Core.Hardware.Profiles;
-using EVLEREN.Core.Hardware.Routing;
-using EVLEREN.Core.Setup.WalkTest;
 using EVLEREN.Core.Setup;
 using EVLEREN.SetupAssistant.Audio;
-using EVLEREN.SetupAssistant.Layout;
-using EVLEREN.SetupAssistant.Decoding;
-using EVLEREN.SetupAssistant.Unified;
 
 namespace EVLEREN.SetupAssistant
 {
@@ -807,6 +799,7 @@ public partial class MainWindow : Window
         SetupMappingPanel = new EVLEREN.UI.EvlerenSetupAssistantMappingPanelControl();
         RegisterLayoutName(SetupMappingPanel, "SetupMappingPanel");
         AddToLayoutColumn(RootSurface, SetupMappingPanel, 1);
+        NameSetupMappingPanelParts();
 
         SimHubGuideOverlay = new Grid { Background = new SolidColorBrush(Color.FromArgb(0xAA, 0x00, 0x00, 0x00)), Visibility = Visibility.Collapsed };
         RegisterLayoutName(SimHubGuideOverlay, "SimHubGuideOverlay");
@@ -892,11 +885,11 @@ public partial class MainWindow : Window
         RegisterLayoutName(RoutingDesignerLicenseStatusText, "RoutingDesignerLicenseStatusText");
         RoutingDesignerLicenseDetailText = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
         RegisterLayoutName(RoutingDesignerLicenseDetailText, "RoutingDesignerLicenseDetailText");
-        RoutingDesignerExportButton = CreateLayoutButton("Export", null);
+        RoutingDesignerExportButton = CreateLayoutButton("Export", RoutingDesignerExportButton_Click);
         RegisterLayoutName(RoutingDesignerExportButton, "RoutingDesignerExportButton");
-        RoutingDesignerReplayPreviewButton = CreateLayoutButton("Replay preview", null);
+        RoutingDesignerReplayPreviewButton = CreateLayoutButton("Replay preview", RoutingDesignerReplayPreviewButton_Click);
         RegisterLayoutName(RoutingDesignerReplayPreviewButton, "RoutingDesignerReplayPreviewButton");
-        RoutingDesignerPresetsButton = CreateLayoutButton("Presets", null);
+        RoutingDesignerPresetsButton = CreateLayoutButton("Presets", RoutingDesignerPresetsButton_Click);
         RegisterLayoutName(RoutingDesignerPresetsButton, "RoutingDesignerPresetsButton");
         WrapPanel routingDesignerToolbar = new WrapPanel();
         routingDesignerToolbar.Children.Add(RoutingDesignerExportButton);
@@ -911,9 +904,9 @@ public partial class MainWindow : Window
         RegisterLayoutName(RoutingDesignerWorkspaceBodyText, "RoutingDesignerWorkspaceBodyText");
         RoutingDesignerWorkspaceActionsPanel = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         RegisterLayoutName(RoutingDesignerWorkspaceActionsPanel, "RoutingDesignerWorkspaceActionsPanel");
-        RoutingDesignerWorkspacePrimaryButton = CreateLayoutButton(string.Empty, null);
+        RoutingDesignerWorkspacePrimaryButton = CreateLayoutButton(string.Empty, RoutingDesignerWorkspacePrimaryButton_Click);
         RegisterLayoutName(RoutingDesignerWorkspacePrimaryButton, "RoutingDesignerWorkspacePrimaryButton");
-        RoutingDesignerWorkspaceSecondaryButton = CreateLayoutButton(string.Empty, null);
+        RoutingDesignerWorkspaceSecondaryButton = CreateLayoutButton(string.Empty, RoutingDesignerWorkspaceSecondaryButton_Click);
         RegisterLayoutName(RoutingDesignerWorkspaceSecondaryButton, "RoutingDesignerWorkspaceSecondaryButton");
         RoutingDesignerWorkspaceActionsPanel.Children.Add(RoutingDesignerWorkspacePrimaryButton);
         RoutingDesignerWorkspaceActionsPanel.Children.Add(RoutingDesignerWorkspaceSecondaryButton);

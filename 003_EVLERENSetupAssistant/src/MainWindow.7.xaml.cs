@@ -190,6 +190,26 @@ namespace EVLEREN.SetupAssistant
             public string Effect = string.Empty;
             public string Spatialization = string.Empty;
             public Dictionary<int, int> ChannelLevels = new Dictionary<int, int>();
+            private static readonly string[] SpatializationOrder = { "Default", "All", "Front", "Rear", "Front Left", "Front Right", "Rear Left", "Rear Right", "Left", "Right" };
+
+            /// <summary>
+            /// Rows of one effect group together; within it the spatializations keep the order of
+            /// a profile (whole car, axles, corners, sides), unknown ones last.
+            /// </summary>
+            public string EffectGroup => Effect;
+
+            public int SortOrder
+            {
+                get
+                {
+                    int index = Array.FindIndex(SpatializationOrder, s => string.Equals(s, Spatialization, StringComparison.OrdinalIgnoreCase));
+                    return index < 0 ? SpatializationOrder.Length : index;
+                }
+            }
+
+            public bool HasChannelData => ChannelLevels != null && ChannelLevels.Values.Any(level => level > 0);
+
+            public bool HasChannel(int channel) => LevelForChannel(channel) > 0;
 
             /// <summary>
             /// A channel with no entry reads as level 0, the same as an explicit zero.

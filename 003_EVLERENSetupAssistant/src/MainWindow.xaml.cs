@@ -476,8 +476,8 @@ namespace EVLEREN.SetupAssistant
                     {
                         var csvLines = File.ReadAllLines(csvPath);
                         // Row 0 is the header. Columns used are device at index 1 and channel at
-                        // index 2. Rows with fewer than 4 fields are skipped, and a channel that
-                        // doesn't parse becomes 0, which is then ignored.
+                        // index 2 ("Ch n" or "All"). Rows with fewer than 4 fields are skipped, and a
+                        // channel that doesn't parse becomes 0, which is then ignored.
                         for (int i = 1; i < csvLines.Length; i++)
                         {
                             var parts = RigSetupMappingCsv.ParseCsvLine(csvLines[i]);
@@ -485,9 +485,7 @@ namespace EVLEREN.SetupAssistant
                                 continue;
 
                             var device = (parts[1] ?? string.Empty).Trim();
-                            int channel;
-                            if (!int.TryParse((parts[2] ?? string.Empty).Trim(), out channel))
-                                channel = 0;
+                            int channel = ParsePhysicalMapChannel(parts[2]);
 
                             AddPulseVisualDeviceChannel(rows, device, channel);
                         }
@@ -553,7 +551,7 @@ namespace EVLEREN.SetupAssistant
         }
 
         /// <summary>
-        /// Turns "Device ::: Channel 3" into "Ch3 on Device". A text without the separator, or with
+        /// Turns "Device ::: channel 3" into "Ch3 on Device". A text without the separator, or with
         /// only one non-empty part, is returned trimmed as is.
         /// </summary>
         private static string FormatPulseVisualPulseInfo(string routeText)
@@ -573,7 +571,7 @@ namespace EVLEREN.SetupAssistant
                 if (parts.Length >= 2)
                 {
                     var device = parts[0];
-                    var channel = parts[1].Replace("Channel ", "Ch");
+                    var channel = System.Text.RegularExpressions.Regex.Replace(parts[1], "^channel ", "Ch", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     return channel + " on " + device;
                 }
 
@@ -846,8 +844,10 @@ namespace EVLEREN.SetupAssistant
             // picks need the device list to exist.
             ApplySystemThemeResources();
             LoadSetupLayout();
-            LoadMappingInfo();
+            // The state is read before the mapping CSV, so a saved MappingCleared keeps a cleared
+            // mapping from being loaded back.
             LoadSetupAssistantState();
+            LoadMappingInfo();
 
             // If no layout was restored from persisted state, show the
             // layout picker so the user is never stranded without an entry point.

@@ -700,7 +700,7 @@ namespace EVLEREN.SetupAssistant
                 FontFamily = new System.Windows.Media.FontFamily("Consolas"),
                 FontSize = 11,
                 TextWrapping = System.Windows.TextWrapping.Wrap,
-                Foreground = BrushFromHex("#FFDDDDDD"),
+                Foreground = EvlerenUiBrushes.BrushFromHex("#FFDDDDDD"),
                 Margin = new System.Windows.Thickness(0, 6, 0, 0)
             };
 
@@ -710,8 +710,8 @@ namespace EVLEREN.SetupAssistant
                 Margin = new System.Windows.Thickness(0, 10, 0, 0),
                 Content = raw,
                 IsExpanded = false,
-                Foreground = BrushFromHex("#FF94804D"),
-                Background = BrushFromHex("#FF111111")
+                Foreground = EvlerenUiBrushes.BrushFromHex("#FF94804D"),
+                Background = EvlerenUiBrushes.BrushFromHex("#FF111111")
             };
             panel.Children.Add(expander);
 
@@ -721,7 +721,7 @@ namespace EVLEREN.SetupAssistant
                 VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled,
                 MaxHeight = 540,
-                Background = BrushFromHex("#FF111111"),
+                Background = EvlerenUiBrushes.BrushFromHex("#FF111111"),
                 Content = panel
             };
 
@@ -740,8 +740,8 @@ namespace EVLEREN.SetupAssistant
 
             return new System.Windows.Controls.Border
             {
-                Background = BrushFromHex("#FF111111"),
-                BorderBrush = BrushFromHex("#665C5238"),
+                Background = EvlerenUiBrushes.BrushFromHex("#FF111111"),
+                BorderBrush = EvlerenUiBrushes.BrushFromHex("#665C5238"),
                 BorderThickness = new System.Windows.Thickness(0),
                 Child = scroller
             };

@@ -404,7 +404,7 @@ namespace EVLEREN.Core.Mcp4h
         /// Quotes, backslashes and control characters below 32 are escaped as JSON requires; other
         /// characters are copied unchanged.
         /// </summary>
-        private static void AppendEscaped(StringBuilder sb, string value)
+        public static void AppendEscaped(StringBuilder sb, string value)
         {
             for (var i = 0; i < value.Length; i++)
             {
