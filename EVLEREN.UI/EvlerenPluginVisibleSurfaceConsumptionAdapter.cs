@@ -763,13 +763,17 @@ namespace EVLEREN.UI
             fovControl.HostCommandRequested += hostCommandRequested;
             fovControl.ViewRequested += viewRequested;
             Canvas.SetLeft(fovControl, 24);
-            Canvas.SetTop(fovControl, 24);
+            Canvas.SetTop(fovControl, 460);
             Panel.SetZIndex(fovControl, 200);
             canvas.Children.Add(fovControl);
             outcome = "installed";
             return true;
         }
 
+        /// <summary>
+        /// The shared read-out joins the host's FOV layer, which keeps the inputs and the side view;
+        /// without the shared control the host's layer is shown alone.
+        /// </summary>
         public static bool TryShowVisibleFov(EvlerenRigFovControl fovControl, object dataContext, EvlerenUiHostProfile profile, Action<bool> setLegacyFallbackActive, out string outcome)
         {
             if (fovControl == null || profile == null || !profile.SharedControlViews.Contains(EvlerenUiViewId.RigFov))
@@ -781,7 +785,7 @@ namespace EVLEREN.UI
 
             fovControl.DataContext = dataContext;
             fovControl.Visibility = Visibility.Visible;
-            setLegacyFallbackActive?.Invoke(false);
+            setLegacyFallbackActive?.Invoke(true);
             outcome = "shared FOV";
             return true;
         }

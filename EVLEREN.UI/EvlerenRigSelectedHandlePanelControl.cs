@@ -9,19 +9,18 @@ namespace EVLEREN.UI
     /// The selected-handle panel's advanced section (up to four rows of label, value box, slider and
     /// hint), and the event hub of the panel parts the host names and hands in: the selection panel,
     /// the primary and secondary value boxes and sliders, the TC fallback check and the advanced
-    /// expander. Events are raised with the part as sender.
+    /// expander, set by the host once its layout is built. Events are raised with the part as
+    /// sender.
     /// </summary>
     public class EvlerenRigSelectedHandlePanelControl : ContentControl
     {
-        public static readonly DependencyProperty SelectionPanelProperty = Part(nameof(SelectionPanel), (p, o, n) => p.AttachSelectionPanel(o, n));
-        public static readonly DependencyProperty PrimaryTextProperty = Part(nameof(PrimaryText), (p, o, n) => p.AttachText(o, n, true));
-        public static readonly DependencyProperty SecondaryTextProperty = Part(nameof(SecondaryText), (p, o, n) => p.AttachText(o, n, false));
-        public static readonly DependencyProperty PrimarySliderProperty = Part(nameof(PrimarySlider), (p, o, n) => p.AttachSlider(o, n, true));
-        public static readonly DependencyProperty SecondarySliderProperty = Part(nameof(SecondarySlider), (p, o, n) => p.AttachSlider(o, n, false));
-        public static readonly DependencyProperty TcFallbackCheckProperty = Part(nameof(TcFallbackCheck), (p, o, n) => p.AttachTcFallback(o, n));
-        public static readonly DependencyProperty AdvancedExpanderProperty = Part(nameof(AdvancedExpander), (p, o, n) => p.AttachExpander(o, n));
-
-        private delegate void PartChanged(EvlerenRigSelectedHandlePanelControl panel, object oldPart, object newPart);
+        private FrameworkElement _selectionPanel;
+        private TextBox _primaryText;
+        private TextBox _secondaryText;
+        private Slider _primarySlider;
+        private Slider _secondarySlider;
+        private ToggleButton _tcFallbackCheck;
+        private Expander _advancedExpander;
 
         public EvlerenRigSelectedHandlePanelControl()
         {
@@ -85,19 +84,75 @@ namespace EVLEREN.UI
 
         public event MouseButtonEventHandler PanelSliderPreviewMouseDoubleClick;
 
-        public FrameworkElement SelectionPanel { get => (FrameworkElement)GetValue(SelectionPanelProperty); set => SetValue(SelectionPanelProperty, value); }
+        public FrameworkElement SelectionPanel
+        {
+            get => _selectionPanel;
+            set
+            {
+                AttachSelectionPanel(_selectionPanel, value);
+                _selectionPanel = value;
+            }
+        }
 
-        public TextBox PrimaryText { get => (TextBox)GetValue(PrimaryTextProperty); set => SetValue(PrimaryTextProperty, value); }
+        public TextBox PrimaryText
+        {
+            get => _primaryText;
+            set
+            {
+                AttachText(_primaryText, value, true);
+                _primaryText = value;
+            }
+        }
 
-        public TextBox SecondaryText { get => (TextBox)GetValue(SecondaryTextProperty); set => SetValue(SecondaryTextProperty, value); }
+        public TextBox SecondaryText
+        {
+            get => _secondaryText;
+            set
+            {
+                AttachText(_secondaryText, value, false);
+                _secondaryText = value;
+            }
+        }
 
-        public Slider PrimarySlider { get => (Slider)GetValue(PrimarySliderProperty); set => SetValue(PrimarySliderProperty, value); }
+        public Slider PrimarySlider
+        {
+            get => _primarySlider;
+            set
+            {
+                AttachSlider(_primarySlider, value, true);
+                _primarySlider = value;
+            }
+        }
 
-        public Slider SecondarySlider { get => (Slider)GetValue(SecondarySliderProperty); set => SetValue(SecondarySliderProperty, value); }
+        public Slider SecondarySlider
+        {
+            get => _secondarySlider;
+            set
+            {
+                AttachSlider(_secondarySlider, value, false);
+                _secondarySlider = value;
+            }
+        }
 
-        public ToggleButton TcFallbackCheck { get => (ToggleButton)GetValue(TcFallbackCheckProperty); set => SetValue(TcFallbackCheckProperty, value); }
+        public ToggleButton TcFallbackCheck
+        {
+            get => _tcFallbackCheck;
+            set
+            {
+                AttachTcFallback(_tcFallbackCheck, value);
+                _tcFallbackCheck = value;
+            }
+        }
 
-        public Expander AdvancedExpander { get => (Expander)GetValue(AdvancedExpanderProperty); set => SetValue(AdvancedExpanderProperty, value); }
+        public Expander AdvancedExpander
+        {
+            get => _advancedExpander;
+            set
+            {
+                AttachExpander(_advancedExpander, value);
+                _advancedExpander = value;
+            }
+        }
 
         public StackPanel AdvancedContentPanelTarget { get; }
 
@@ -142,31 +197,6 @@ namespace EVLEREN.UI
         public Slider AdvancedSlider4Target { get; }
 
         public TextBlock AdvancedHint4Target { get; }
-
-        private static DependencyProperty Part(string name, PartChanged changed)
-        {
-            return DependencyProperty.Register(name, PartType(name), typeof(EvlerenRigSelectedHandlePanelControl),
-                new PropertyMetadata(null, (d, e) => changed((EvlerenRigSelectedHandlePanelControl)d, e.OldValue, e.NewValue)));
-        }
-
-        private static System.Type PartType(string name)
-        {
-            switch (name)
-            {
-                case nameof(PrimaryText):
-                case nameof(SecondaryText):
-                    return typeof(TextBox);
-                case nameof(PrimarySlider):
-                case nameof(SecondarySlider):
-                    return typeof(Slider);
-                case nameof(TcFallbackCheck):
-                    return typeof(ToggleButton);
-                case nameof(AdvancedExpander):
-                    return typeof(Expander);
-                default:
-                    return typeof(FrameworkElement);
-            }
-        }
 
         private DockPanel AdvancedRow(out TextBlock label, out TextBox value, out Slider slider, out TextBlock hint)
         {

@@ -10,7 +10,7 @@ namespace EVLEREN.UI
     /// <summary>
     /// Shared FOV read-out: the computed fields of view and the per-game advice of the bound settings
     /// object, with buttons that ask the host to compute, detect the screen aspect, open or reload the
-    /// game map, and go back to the rig.
+    /// game map, and go back to the rig. The host keeps the inputs.
     /// </summary>
     public class EvlerenRigFovControl : Border
     {

@@ -71,6 +71,20 @@ namespace EVLEREN
 
         private Button StPremiumToastCollapseButtonTarget => StPremiumToastPanel?.CollapseButtonTarget;
 
+        /// <summary>
+        /// Hands the selected-handle panel the parts it raises events for.
+        /// </summary>
+        private void ConnectRigSelectedHandlePanelParts()
+        {
+            RigSelectedHandlePanel.SelectionPanel = RigD6SelectionPanel;
+            RigSelectedHandlePanel.PrimaryText = RigD6SelectedValue;
+            RigSelectedHandlePanel.SecondaryText = RigD6SelectedValue2;
+            RigSelectedHandlePanel.PrimarySlider = RigD6PrototypeSlider;
+            RigSelectedHandlePanel.SecondarySlider = RigD6PrototypeSlider2;
+            RigSelectedHandlePanel.TcFallbackCheck = RigD7TcFallbackCheck;
+            RigSelectedHandlePanel.AdvancedExpander = RigD7AdvancedExpander;
+        }
+
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool SetForegroundWindow(IntPtr hWnd);

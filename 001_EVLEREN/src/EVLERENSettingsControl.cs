@@ -159,6 +159,7 @@ namespace EVLEREN
             RigOverviewSideChooser = RigOverviewSideChooserControl;
             RigOverviewChoiceLeft = RigOverviewSideChooserControl.ChoiceLeft;
             RigOverviewChoiceRight = RigOverviewSideChooserControl.ChoiceRight;
+            ConnectRigSelectedHandlePanelParts();
             AttachLayoutEventHandlers(SettingsDrawerScrollViewer, AdvancedSettingsPanel, AutoLaunchPanel);
             InstallHostLifecycleCleanupHooks();
             InstallRigGlobalRightClickHandlers();
