@@ -52,6 +52,23 @@ namespace EVLEREN.Core.Tests
         }
 
         [Fact]
+        public void LockedFrontWheelsUnderHardBrakingProveALockButRollingWheelsDoNot()
+        {
+            double LockAfterBraking(double frontWheelKmh)
+            {
+                var engine = new AbsLockEngine();
+                var o = new CodecFrame();
+                var t = new TelemetryFrame { SpeedKmh = 100, Brake = 1, WheelSpeedFLKmh = frontWheelKmh, WheelSpeedFRKmh = frontWheelKmh, WheelSpeedRLKmh = 100, WheelSpeedRRKmh = 100 };
+                for (int i = 0; i < 30; i++)
+                    engine.Step(in t, ref o);
+                return o.AbsLockFront;
+            }
+
+            Assert.True(LockAfterBraking(0) > 0.1);
+            Assert.Equal(0.0, LockAfterBraking(100));
+        }
+
+        [Fact]
         public void TyreStackSteeringAndDisabledTc()
         {
             var t = new TelemetryFrame { Steer = 0.5, TractionControlKnown = true, TractionControlEnabled = false, SlipRL = 0.9, SlipRR = 0.9, Throttle = 1, SpeedKmh = 80 };

@@ -57,6 +57,21 @@ namespace EVLEREN.Core.Tests
         }
 
         [Fact]
+        public void CuesWithoutATimestampTakeTheCurrentTime()
+        {
+            long before = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var input = new EvlerenCoreInputFrame
+            {
+                HasRoadFeelInputs = true,
+                RoadFeel = new RoadFeelInputs { SpeedKmh = 160, BaseToneSpeedKmh = 20, FullToneSpeedKmh = 160 },
+                EmitMcp4hCues = true,
+            };
+            var state = new EvlerenCoreState();
+            EvlerenCoreOutputFrame o = new EvlerenCoreEngine().Step(in input, ref state);
+            Assert.All(o.Mcp4hCues, c => Assert.InRange(c.TimestampUnixMs, before, before + 60000));
+        }
+
+        [Fact]
         public void MapperMakesOneCueAChannelAboveTheFloor()
         {
             var cues = Mcp4hCueMapper.FromCodecFrame(new CodecFrame { BrakeFeelFront = 0.5 }, null, 1700000000000);
