@@ -29,7 +29,6 @@ namespace PluginHost
             manager.SetPropertyValue("DataCorePlugin.GameData.Rpms", 6500.0);
 
             var plugin = new EVLERENPlugin();
-            plugin.PluginManager = manager;
             plugin.Init(manager);
 
             for (int frame = 0; frame < 5; frame++)
