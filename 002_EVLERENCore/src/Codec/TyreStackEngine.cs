@@ -706,7 +706,7 @@ namespace EVLEREN.Core.Codec
         /// Negative readings are mirrored. NaN, infinity and anything above 500 km/h become 0,
         /// which the axle averaging then treats as missing.
         /// </summary>
-        private static double SanitiseWheelSpeedKmh(double wheelSpeedKmh)
+        internal static double SanitiseWheelSpeedKmh(double wheelSpeedKmh)
         {
             // Invalid/sentinel speeds become 0.
             if (double.IsNaN(wheelSpeedKmh) || double.IsInfinity(wheelSpeedKmh))

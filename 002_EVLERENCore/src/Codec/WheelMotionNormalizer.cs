@@ -16,13 +16,13 @@ namespace EVLEREN.Core.Codec
         /// </summary>
         public WheelMotionFrame Normalize(in TelemetryFrame t)
         {
-            double speed = SanitiseSpeedKmh(t.SpeedKmh);
+            double speed = TyreStackEngine.SanitiseWheelSpeedKmh(t.SpeedKmh);
             var frame = new WheelMotionFrame
             {
-                WheelSpeedFLKmh = SanitiseSpeedKmh(t.WheelSpeedFLKmh),
-                WheelSpeedFRKmh = SanitiseSpeedKmh(t.WheelSpeedFRKmh),
-                WheelSpeedRLKmh = SanitiseSpeedKmh(t.WheelSpeedRLKmh),
-                WheelSpeedRRKmh = SanitiseSpeedKmh(t.WheelSpeedRRKmh),
+                WheelSpeedFLKmh = TyreStackEngine.SanitiseWheelSpeedKmh(t.WheelSpeedFLKmh),
+                WheelSpeedFRKmh = TyreStackEngine.SanitiseWheelSpeedKmh(t.WheelSpeedFRKmh),
+                WheelSpeedRLKmh = TyreStackEngine.SanitiseWheelSpeedKmh(t.WheelSpeedRLKmh),
+                WheelSpeedRRKmh = TyreStackEngine.SanitiseWheelSpeedKmh(t.WheelSpeedRRKmh),
             };
 
             // Wheel speeds count as reported once any wheel turns; from then on a wheel at 0 is a
@@ -62,14 +62,6 @@ namespace EVLEREN.Core.Codec
         private static double Confidence(int sourceKind)
         {
             return sourceKind == 1 ? 1.0 : 0.6;
-        }
-
-        private static double SanitiseSpeedKmh(double kmh)
-        {
-            if (double.IsNaN(kmh) || double.IsInfinity(kmh))
-                return 0.0;
-            kmh = System.Math.Abs(kmh);
-            return kmh > 500.0 ? 0.0 : kmh;
         }
     }
 }
