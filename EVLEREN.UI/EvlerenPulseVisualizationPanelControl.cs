@@ -27,6 +27,10 @@ namespace EVLEREN.UI
             CornerRadius = new CornerRadius(6);
             Padding = new Thickness(10, 6, 10, 6);
             MinWidth = 260;
+            // In a grid cell the panel keeps to the bottom-left corner instead of covering the cell.
+            HorizontalAlignment = HorizontalAlignment.Left;
+            VerticalAlignment = VerticalAlignment.Bottom;
+            Margin = new Thickness(16);
             var stack = new StackPanel();
             stack.Children.Add(_title);
             stack.Children.Add(_info);
