@@ -893,8 +893,8 @@ namespace EVLEREN.UI
         }
 
         /// <summary>
-        /// Once: puts the shared detail header on the detail canvas, owning the overlay and the listed
-        /// elements, and brings it in line with the current state.
+        /// Once: puts the shared detail header on the detail canvas and brings it in line with the
+        /// current state. The overlay and the host's extra detail elements stay with the host.
         /// </summary>
         public static bool TryPrepareVisibleDetail(
             Func<bool> isAttempted,
@@ -926,7 +926,7 @@ namespace EVLEREN.UI
                 return false;
             }
 
-            detailControl = new EvlerenRigDetailControl(overlay, additionalOwnedElements) { DataContext = dataContext };
+            detailControl = new EvlerenRigDetailControl { DataContext = dataContext };
             detailControl.ViewRequested += viewRequested;
             Canvas.SetLeft(detailControl, 12);
             Canvas.SetTop(detailControl, 12);

@@ -87,17 +87,15 @@ namespace EVLEREN.UI
 
     /// <summary>
     /// Shared header of the rig detail view: names the detail the host shows and offers the way back
-    /// to the rig. The host's own detail drawing and the elements it lists stay where they are.
+    /// to the rig. The host's own detail drawing stays where it is.
     /// </summary>
     public class EvlerenRigDetailControl : Border
     {
         private readonly TextBlock _title = new TextBlock { Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
 
-        public EvlerenRigDetailControl(FrameworkElement overlay, IList<FrameworkElement> ownedElements)
+        public EvlerenRigDetailControl()
         {
             Name = "SharedRigDetailHeader";
-            Overlay = overlay;
-            OwnedElements = new List<FrameworkElement>(ownedElements ?? new FrameworkElement[0]);
             Background = new SolidColorBrush(Color.FromArgb(0xC0, 0x10, 0x10, 0x10));
             Padding = new Thickness(8, 4, 8, 4);
             Visibility = Visibility.Collapsed;
@@ -110,10 +108,6 @@ namespace EVLEREN.UI
         }
 
         public event EventHandler<EvlerenUiViewRequestEventArgs> ViewRequested;
-
-        public FrameworkElement Overlay { get; }
-
-        public IList<FrameworkElement> OwnedElements { get; }
 
         public string DetailTitle => _title.Text;
 
