@@ -24,31 +24,43 @@ namespace EVLEREN.Core.Tests
         }
 
         [Fact]
-        public void WheelMotionReadsALockedAxleAsLag()
+        public void AbsLockEngineReportsWheelLagPerAxleAndNoneWithoutWheelSpeeds()
         {
-            var t = new TelemetryFrame { SpeedKmh = 100, WheelSpeedFLKmh = 0, WheelSpeedFRKmh = 50, WheelSpeedRLKmh = 100, WheelSpeedRRKmh = 100 };
-            WheelMotionFrame m = new WheelMotionNormalizer().Normalize(in t);
-            Assert.True(m.FrontAvailable);
-            Assert.Equal(1.0, m.FrontWheelLag, 6);
-            Assert.Equal(2, m.FrontSourceKind);
-            Assert.Equal(0.0, m.RearWheelLag, 6);
-            Assert.Equal(1, m.RearSourceKind);
+            var t = new TelemetryFrame { SpeedKmh = 100, Brake = 1, WheelSpeedFLKmh = 0, WheelSpeedFRKmh = 50, WheelSpeedRLKmh = 100, WheelSpeedRRKmh = 100 };
+            var o = new CodecFrame();
+            new AbsLockEngine().Step(in t, ref o);
+            Assert.Equal(1.0, o.AbsDebugFrontWheelLag, 6);
+            Assert.Equal(1.0, o.AbsDebugFrontWheelAvailable);
+            Assert.Equal(2.0, o.AbsDebugWheelMotionSourceFront);
+            Assert.Equal(0.0, o.AbsDebugRearWheelLag, 6);
+            Assert.Equal(1.0, o.AbsDebugWheelMotionSourceRear);
 
-            var none = new TelemetryFrame { SpeedKmh = 100 };
-            WheelMotionFrame n = new WheelMotionNormalizer().Normalize(in none);
-            Assert.False(n.FrontAvailable);
-            Assert.Equal(0.0, n.FrontConfidence);
+            var none = new TelemetryFrame { SpeedKmh = 100, Brake = 1 };
+            var n = new CodecFrame();
+            new AbsLockEngine().Step(in none, ref n);
+            Assert.Equal(0.0, n.AbsDebugFrontWheelAvailable);
+            Assert.Equal(0.0, n.AbsDebugWheelMotionConfidenceFront);
         }
 
         [Fact]
-        public void AbsLockEngineReportsWheelMotionInDebug()
+        public void AFullFourWheelLockAfterRollingReadsAsALockUntilTheCarStops()
         {
-            var t = new TelemetryFrame { SpeedKmh = 100, Brake = 1, WheelSpeedFLKmh = 20, WheelSpeedFRKmh = 20, WheelSpeedRLKmh = 100, WheelSpeedRRKmh = 100 };
+            var engine = new AbsLockEngine();
             var o = new CodecFrame();
-            new AbsLockEngine().Step(in t, ref o);
-            Assert.Equal(0.8, o.AbsDebugFrontWheelLag, 6);
-            Assert.Equal(1.0, o.AbsDebugFrontWheelAvailable);
-            Assert.Equal(1.0, o.AbsDebugWheelMotionSourceFront);
+            var rolling = new TelemetryFrame { SpeedKmh = 100, Brake = 1, WheelSpeedFLKmh = 100, WheelSpeedFRKmh = 100, WheelSpeedRLKmh = 100, WheelSpeedRRKmh = 100 };
+            for (int i = 0; i < 3; i++)
+                engine.Step(in rolling, ref o);
+            var locked = new TelemetryFrame { SpeedKmh = 100, Brake = 1 };
+            for (int i = 0; i < 30; i++)
+                engine.Step(in locked, ref o);
+            Assert.Equal(1.0, o.AbsDebugFrontWheelLag, 6);
+            Assert.Equal(1.0, o.AbsDebugRearWheelLag, 6);
+            Assert.True(o.AbsLockFront > 0.1);
+
+            var stopped = new TelemetryFrame { SpeedKmh = 0 };
+            engine.Step(in stopped, ref o);
+            engine.Step(in locked, ref o);
+            Assert.Equal(0.0, o.AbsDebugFrontWheelAvailable);
         }
 
         [Fact]
@@ -103,6 +115,22 @@ namespace EVLEREN.Core.Tests
             Assert.Equal(1.0, o.TyreSlipDebugFrontRaw);
             Assert.Equal(1.0, o.TyreSlipDebugFrontSource);
             Assert.Equal(b.FrontConfidence, o.TyreSlipDebugFrontConfidence);
+        }
+
+        [Fact]
+        public void CorneringSlipAboveTheWheelSpeedProofKeepsItsTyreScrub()
+        {
+            double ScrubFront(double wheelKmh)
+            {
+                var engine = new TyreStackEngine();
+                var o = new CodecFrame();
+                var t = new TelemetryFrame { SpeedKmh = 100, Steer = 0.5, SlipFL = 0.8, SlipFR = 0.8, SlipFrontIntensity = 0.8, WheelSpeedFLKmh = wheelKmh, WheelSpeedFRKmh = wheelKmh, WheelSpeedRLKmh = wheelKmh, WheelSpeedRRKmh = wheelKmh };
+                for (int i = 0; i < 30; i++)
+                    engine.Step(in t, ref o);
+                return o.TyreScrubFront;
+            }
+
+            Assert.InRange(ScrubFront(100), ScrubFront(0) - 0.05, ScrubFront(0) + 0.05);
         }
 
         [Fact]
@@ -256,7 +284,7 @@ namespace EVLEREN.Core.Tests
         }
 
         [Fact]
-        public void ChassisLoadFollowsDirectAccelerationThenWheelLoads()
+        public void ChassisLoadFollowsDirectAcceleration()
         {
             var n = new ChassisLoadNormalizer();
             var braking = new ChassisLoadInputs { DirectAccelerationKnown = true, DirectSurge = -1.5, Brake = 1 };
@@ -265,11 +293,6 @@ namespace EVLEREN.Core.Tests
             Assert.Equal(-0.5, f.LongitudinalSigned, 6);
             Assert.Equal(0.5, f.FrontLoad, 6);
             Assert.Equal(0.7, f.BrakingProof, 6);
-
-            var loadsOnly = new ChassisLoadInputs { LoadFL = 1, LoadRL = 1, LoadFR = 3, LoadRR = 3 };
-            ChassisLoadFrame w = n.Normalize(in loadsOnly);
-            Assert.Equal(0.5, w.RightLoad, 6);
-            Assert.Equal(0.8, w.SourceConfidence, 6);
 
             Assert.False(new ChassisLoadNormalizer().Normalize(new ChassisLoadInputs()).LoadKnown);
 
@@ -284,6 +307,27 @@ namespace EVLEREN.Core.Tests
             Assert.Equal(0.0, b.RearIntensity);
             engine.Reset(ref state);
             Assert.Equal(0.0, state.FrontIntensity);
+        }
+
+        [Fact]
+        public void WheelLoadsAreMeasuredAgainstTheCarsRestingSplit()
+        {
+            var n = new ChassisLoadNormalizer();
+            var engine = new ChassisLoadEngine();
+            var state = new ChassisLoadState();
+            var rest = new ChassisLoadInputs { DeltaTimeSeconds = 1.0 / 60, LoadFL = 4000, LoadFR = 4000, LoadRL = 3000, LoadRR = 3000 };
+            ChassisLoadOutputs o = default(ChassisLoadOutputs);
+            for (int i = 0; i < 120; i++)
+                o = engine.Step(n.Normalize(in rest), rest.DeltaTimeSeconds, ref state);
+            Assert.True(o.Intensity < 0.02);
+
+            var braking = rest;
+            braking.SpeedKmh = 100;
+            braking.LoadFL = braking.LoadFR = 5000;
+            braking.LoadRL = braking.LoadRR = 2000;
+            ChassisLoadFrame f = n.Normalize(in braking);
+            Assert.True(f.FrontLoad > 0.2);
+            Assert.Equal(0.8, f.SourceConfidence, 6);
         }
     }
 }

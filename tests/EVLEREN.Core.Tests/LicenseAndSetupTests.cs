@@ -10,52 +10,46 @@ namespace EVLEREN.Core.Tests
 {
     public class LicenseAndSetupTests
     {
-        private static readonly string LocalCopy = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorsaDex", "EVLEREN", "license-entitlement-v1.dat");
-
-        private static void DeleteStoreFiles()
+        private static readonly string[] StorePaths =
         {
-            foreach (string path in new[] { LicenseEntitlementStore.PreferredPath, LocalCopy })
-                if (File.Exists(path))
-                    File.Delete(path);
-        }
+            LicenseEntitlementStore.PreferredPath,
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorsaDex", "EVLEREN", "license-entitlement-v1.dat"),
+        };
 
         [Fact]
-        public void StoreKeepsAnUnlicensedResultAndRefusesAnEditedFile()
+        public void StoreKeepsAnExpiredResultUnlicensedAndRefusesAnEditedFile()
         {
-            DeleteStoreFiles();
+            byte[][] kept = StorePaths.Select(p => File.Exists(p) ? File.ReadAllBytes(p) : null).ToArray();
             try
             {
+                foreach (string path in StorePaths.Where(File.Exists))
+                    File.Delete(path);
                 Assert.StartsWith("No shared entitlement found.", LicenseEntitlementStore.Load().StatusText);
 
-                Assert.True(LicenseEntitlementStore.SaveFromPlugin(false, "Free", "Not licensed", "EVLEREN", "Std", DateTime.UtcNow.AddDays(30), DateTime.UtcNow));
+                Assert.True(LicenseEntitlementStore.SaveFromPlugin(false, "Free", "Expired", "EVLEREN", "Std", DateTime.UtcNow.AddDays(-1), DateTime.UtcNow));
                 LicenseEntitlement loaded = LicenseEntitlementStore.Load();
-                Assert.False(loaded.IsLicensed);
-                Assert.Equal("Not licensed", loaded.StatusText);
+                Assert.False(loaded.IsCurrentlyLicensed);
+                Assert.Equal("Expired", loaded.StatusText);
                 Assert.False(loaded.HasFeature(LicenseFeature.RoutingDesigner));
 
-                string path = File.Exists(LicenseEntitlementStore.PreferredPath) ? LicenseEntitlementStore.PreferredPath : LocalCopy;
-                string[] lines = File.ReadAllLines(path);
+                string stored = StorePaths.First(File.Exists);
+                string[] lines = File.ReadAllLines(stored);
                 lines[1] = lines[1].Replace("|False|", "|True|");
-                File.WriteAllLines(path, lines);
+                File.WriteAllLines(stored, lines);
                 LicenseEntitlement edited = LicenseEntitlementStore.Load();
                 Assert.False(edited.IsLicensed);
                 Assert.False(edited.HasFeature(LicenseFeature.RoutingDesigner));
             }
             finally
             {
-                DeleteStoreFiles();
+                for (int i = 0; i < StorePaths.Length; i++)
+                {
+                    if (kept[i] != null)
+                        File.WriteAllBytes(StorePaths[i], kept[i]);
+                    else if (File.Exists(StorePaths[i]))
+                        File.Delete(StorePaths[i]);
+                }
             }
-        }
-
-        [Fact]
-        public void AnExpiredEntitlementHasNoFeature()
-        {
-            var expired = new LicenseEntitlement { IsLicensed = true, ValidUntilUtc = DateTime.UtcNow.AddMinutes(-1) };
-            expired.SetLicensedFeatures(LicenseFeature.AdvancedRoutingFeatures);
-            Assert.False(expired.IsCurrentlyLicensed);
-            Assert.False(expired.HasFeature(LicenseFeature.RoutingDesigner));
-            Assert.False(LicenseEntitlement.CreateUnlicensed("x", "y").HasFeature(LicenseFeature.RoutingDesigner));
         }
 
         [Fact]

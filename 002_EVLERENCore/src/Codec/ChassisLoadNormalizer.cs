@@ -14,13 +14,18 @@ namespace EVLEREN.Core.Codec
         private double _prevSuspFR;
         private double _prevSuspRL;
         private double _prevSuspRR;
+        private bool _restSplitKnown;
+        private double _restRightShare;
+        private double _restRearShare;
 
         /// <summary>
-        /// Clears the previous suspension travel, so the first sample after it compresses nothing.
+        /// Clears the previous suspension travel and the resting load split, so the first sample after
+        /// it compresses nothing and sets the split anew.
         /// </summary>
         public void Reset()
         {
             _initialized = false;
+            _restSplitKnown = false;
             _prevSuspFL = 0.0;
             _prevSuspFR = 0.0;
             _prevSuspRL = 0.0;
@@ -87,9 +92,17 @@ namespace EVLEREN.Core.Codec
             }
             else if (loadTotal > 1e-6)
             {
-                // Share above an even split: all load on the right wheels gives +1.
-                frame.LateralSigned = 2.0 * (loadFR + loadRR) / loadTotal - 1.0;
-                frame.LongitudinalSigned = 2.0 * (loadRL + loadRR) / loadTotal - 1.0;
+                // Share above the car's resting split, a slow average that follows within about a
+                // second at a standstill and about ten seconds on the move.
+                double rightShare = (loadFR + loadRR) / loadTotal;
+                double rearShare = (loadRL + loadRR) / loadTotal;
+                double dt = input.DeltaTimeSeconds > 0.001 && input.DeltaTimeSeconds <= 0.25 ? input.DeltaTimeSeconds : 1.0 / 60.0;
+                double restAlpha = _restSplitKnown ? 1.0 - System.Math.Exp(-dt / (Safe(input.SpeedKmh) <= 1.0 ? 1.0 : 10.0)) : 1.0;
+                _restRightShare = MathUtil.Smooth(_restRightShare, rightShare, restAlpha);
+                _restRearShare = MathUtil.Smooth(_restRearShare, rearShare, restAlpha);
+                _restSplitKnown = true;
+                frame.LateralSigned = MathUtil.ClampRange(2.0 * (rightShare - _restRightShare), -1.0, 1.0);
+                frame.LongitudinalSigned = MathUtil.ClampRange(2.0 * (rearShare - _restRearShare), -1.0, 1.0);
             }
 
             frame.LeftLoad = MathUtil.Clamp01(-frame.LateralSigned);

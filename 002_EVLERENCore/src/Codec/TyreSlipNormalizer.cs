@@ -11,8 +11,8 @@ namespace EVLEREN.Core.Codec
     {
         /// <summary>
         /// Source codes: 1 reported slip cross-checked with wheel speeds, 2 reported slip only, 3 wheel
-        /// speeds only, 0 nothing. A reported slip that the wheel speeds do not back is suspect and is
-        /// pulled toward the proven slip.
+        /// speeds only, 0 nothing. A reported slip that the wheel speeds do not back on a straight is
+        /// suspect and is pulled toward the proven slip.
         /// </summary>
         public TyreSlipFrame Normalize(in TelemetryFrame t)
         {
@@ -34,10 +34,13 @@ namespace EVLEREN.Core.Codec
             double frontProof = wheelsKnown ? System.Math.Max(WheelSlip(t.WheelSpeedFLKmh, carKmh), WheelSlip(t.WheelSpeedFRKmh, carKmh)) : 0.0;
             double rearProof = wheelsKnown ? System.Math.Max(WheelSlip(t.WheelSpeedRLKmh, carKmh), WheelSlip(t.WheelSpeedRRKmh, carKmh)) : 0.0;
 
-            Axle(frame.RawFront, frontProof, wheelsKnown,
+            // Wheel speeds prove only longitudinal slip, so the cross-check holds only while the car
+            // runs straight; in a corner a reported slip above the proof is lateral slip.
+            double straight = 1.0 - MathUtil.Clamp01(System.Math.Abs(Safe(t.Steer)) / 0.08);
+            Axle(frame.RawFront, frontProof, wheelsKnown, straight,
                 out frame.SlipFront, out frame.FrontConfidence, out frame.FrontSourceKind,
                 out frame.FrontSourceQuality, out frame.FrontSuspect);
-            Axle(frame.RawRear, rearProof, wheelsKnown,
+            Axle(frame.RawRear, rearProof, wheelsKnown, straight,
                 out frame.SlipRear, out frame.RearConfidence, out frame.RearSourceKind,
                 out frame.RearSourceQuality, out frame.RearSuspect);
             frame.FrontProof = frontProof;
@@ -73,6 +76,7 @@ namespace EVLEREN.Core.Codec
             double raw,
             double proof,
             bool wheelsKnown,
+            double straight,
             out double slip,
             out double confidence,
             out double sourceKind,
@@ -83,8 +87,9 @@ namespace EVLEREN.Core.Codec
             suspect = 0.0;
             if (reported && wheelsKnown)
             {
-                // A reported slip more than 0.25 above the proven one becomes fully suspect at 0.75.
-                suspect = MathUtil.Clamp01((raw - proof - 0.25) / 0.5);
+                // Running straight, a reported slip more than 0.25 above the proven one becomes fully
+                // suspect at 0.75.
+                suspect = MathUtil.Clamp01((raw - proof - 0.25) / 0.5) * straight;
                 slip = raw + (proof - raw) * suspect;
                 confidence = 1.0 - 0.6 * suspect;
                 sourceKind = 1.0;

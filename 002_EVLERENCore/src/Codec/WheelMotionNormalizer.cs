@@ -9,6 +9,8 @@ namespace EVLEREN.Core.Codec
     /// </summary>
     public sealed class WheelMotionNormalizer
     {
+        private bool _wheelSpeedsSeen;
+
         /// <summary>
         /// Source codes: 1 both wheels of the axle turn, 2 one or both stand still while another
         /// wheel of the car turns, 0 no wheel speed at all. Lag is only available with wheel speeds
@@ -26,9 +28,12 @@ namespace EVLEREN.Core.Codec
             };
 
             // Wheel speeds count as reported once any wheel turns; from then on a wheel at 0 is a
-            // stopped wheel, not a missing one.
-            bool reported = frame.WheelSpeedFLKmh > 0.1 || frame.WheelSpeedFRKmh > 0.1
+            // stopped wheel, not a missing one, until the car comes to a standstill.
+            if (speed <= 1.0)
+                _wheelSpeedsSeen = false;
+            _wheelSpeedsSeen |= frame.WheelSpeedFLKmh > 0.1 || frame.WheelSpeedFRKmh > 0.1
                 || frame.WheelSpeedRLKmh > 0.1 || frame.WheelSpeedRRKmh > 0.1;
+            bool reported = _wheelSpeedsSeen;
             frame.FrontSourceKind = SourceKind(reported, frame.WheelSpeedFLKmh, frame.WheelSpeedFRKmh);
             frame.RearSourceKind = SourceKind(reported, frame.WheelSpeedRLKmh, frame.WheelSpeedRRKmh);
             // The slower wheel sets the axle speed, so a lock on one side counts.
