@@ -79,14 +79,14 @@ namespace EVLEREN.UI
             row.Children.Add(EvlerenPanelParts.Button("Release notes", (s, e) => ReleaseNotesClicked?.Invoke(s, e)));
             row.Children.Add(EvlerenPanelParts.Button("Reset this game", (s, e) => ResetCurrentGameClicked?.Invoke(s, e)));
             row.Children.Add(EvlerenPanelParts.Button("Reset all games", (s, e) => ResetAllGamesClicked?.Invoke(s, e)));
-            row.Children.Add(new TextBlock { Text = "Licence key:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 6, 6) });
+            row.Children.Add(new TextBlock { Text = "License key:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 6, 6) });
             var key = new TextBox { Width = 260, Margin = new Thickness(0, 0, 6, 6) };
             key.SetBinding(TextBox.TextProperty, new Binding("LicenseKey") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
             row.Children.Add(key);
             var validate = EvlerenPanelParts.Button("Validate", (s, e) => ValidateLicenseClicked?.Invoke(s, e));
             validate.SetBinding(UIElement.IsEnabledProperty, new Binding("CanValidateLicense") { Mode = BindingMode.OneWay });
             row.Children.Add(validate);
-            row.Children.Add(EvlerenPanelParts.Button("Get a licence", (s, e) => GetLicenseClicked?.Invoke(s, e)));
+            row.Children.Add(EvlerenPanelParts.Button("Get a license", (s, e) => GetLicenseClicked?.Invoke(s, e)));
             var stack = new StackPanel();
             stack.Children.Add(row);
             stack.Children.Add(EvlerenPanelParts.BoundText("LicenseStatusText"));
@@ -274,7 +274,7 @@ namespace EVLEREN.UI
             expanded.Children.Add(EvlerenPanelParts.BoundText("StPremiumToastDetailText"));
             expanded.Children.Add(EvlerenPanelParts.BoundText("DemoBoostRemainingText"));
             var buttons = new WrapPanel();
-            buttons.Children.Add(EvlerenPanelParts.Button("Get a licence", (s, e) => GetLicenseClicked?.Invoke(s, e)));
+            buttons.Children.Add(EvlerenPanelParts.Button("Get a license", (s, e) => GetLicenseClicked?.Invoke(s, e)));
             var preview = EvlerenPanelParts.Button("Start 15 min preview", (s, e) => PreviewToggleClicked?.Invoke(s, e));
             preview.SetBinding(UIElement.IsEnabledProperty, new Binding("CanActivateDemoBoost") { Mode = BindingMode.OneWay });
             buttons.Children.Add(preview);

@@ -241,9 +241,22 @@ namespace EVLEREN
 
 
         private void TryRegisterHotkey() {
+            try {
+                // A thread hotkey (no window) arrives as a thread message, which the hook filters.
+                RegisterHotKey(IntPtr.Zero, HOTKEY_ID_TOGGLE_PROCESSING_MODE, MOD_CONTROL | MOD_ALT, VK_M);
+                System.Windows.Interop.ComponentDispatcher.ThreadFilterMessage += HotkeyMessageHook;
+            }
+            catch {
+            }
         }
 
         private void TryUnregisterHotkey() {
+            try {
+                System.Windows.Interop.ComponentDispatcher.ThreadFilterMessage -= HotkeyMessageHook;
+                UnregisterHotKey(IntPtr.Zero, HOTKEY_ID_TOGGLE_PROCESSING_MODE);
+            }
+            catch {
+            }
         }
 
         private void HotkeyMessageHook(ref System.Windows.Interop.MSG msg, ref bool handled) {

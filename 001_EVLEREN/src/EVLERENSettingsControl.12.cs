@@ -65,6 +65,8 @@ namespace EVLEREN
         private RigTestPulseRequest _lastRigTestPulseRequest;
         private int _rigD7GlobalGainRailLastWheelTimestamp = -1;
         private string _setupAssistantExecutablePath = string.Empty;
+        // Static, so a cancelled prompt holds for the whole host session, even on a rebuilt screen.
+        private static bool _setupAssistantPromptDeclined;
 
         // The premium toast builds its own expandable panel and collapse button.
         private FrameworkElement StPremiumToastExpandedPanelTarget => StPremiumToastPanel?.ExpandedPanelTarget;
@@ -234,7 +236,8 @@ namespace EVLEREN
 
         /// <summary>
         /// The Setup Assistant next to the plugin or in the host's folder; otherwise the user is asked
-        /// once where it is. Empty when it is not found or not chosen.
+        /// once where it is, and a cancel is kept for the session. Empty when it is not found or not
+        /// chosen.
         /// </summary>
         private string FindOrPromptForSetupAssistantExecutablePath()
         {
@@ -247,6 +250,8 @@ namespace EVLEREN
             string found = candidates.FirstOrDefault(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path));
             if (found != null)
                 return _setupAssistantExecutablePath = found;
+            if (_setupAssistantPromptDeclined)
+                return string.Empty;
 
             var dialog = new Microsoft.Win32.OpenFileDialog
             {
@@ -256,6 +261,8 @@ namespace EVLEREN
             };
             if (dialog.ShowDialog() == true)
                 _setupAssistantExecutablePath = dialog.FileName;
+            else
+                _setupAssistantPromptDeclined = true;
             return _setupAssistantExecutablePath;
         }
 

@@ -592,7 +592,8 @@ private bool TryShowRigSetupZoneRightClickHint(System.Windows.Input.MouseButtonE
             () => _rigFovViewVisible || string.Equals(_rigTuningState, "Fov", StringComparison.OrdinalIgnoreCase),
             FindRigTestPulseButtonFromSource,
             point => IsRigTuningOverlayVisible() ? null : FindRigTestPulseButtonAtPoint(RigOverviewCanvas, point),
-            button => IsRigTestPulseCandidateKey(button.Tag as string, GetButtonToolTipText(button)),
+            // The shared overview's pads stage their own pulse through RigZoneRightClicked.
+            button => !IsSourceInsideSharedVisibleOverview(button) && IsRigTestPulseCandidateKey(button.Tag as string, GetButtonToolTipText(button)),
             TryResolveRigSetupZone,
             zone => CaptureLastRigSetupZoneTarget(zone),
             StageRigTestPulseRequest,
