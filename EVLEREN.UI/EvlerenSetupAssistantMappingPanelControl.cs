@@ -56,12 +56,13 @@ namespace EVLEREN.UI
             _layoutSection.Children.Add(LayoutSummaryText);
             StartMappingButton = Button("Use this layout", (s, e) => StartMappingClicked?.Invoke(s, e));
             ClearLayoutButton = Button("Clear layout", (s, e) => ClearLayoutClicked?.Invoke(s, e));
-            _layoutSection.Children.Add(Row(StartMappingButton, ClearLayoutButton, Button("Change layout", (s, e) => ChangeLayoutClicked?.Invoke(s, e))));
+            _layoutSection.Children.Add(Row(StartMappingButton, ClearLayoutButton));
             root.Children.Add(_layoutSection);
 
             _mappingSection.Children.Add(Heading("Mapping"));
             StartGuidedMappingButton = Button("Start guided mapping", (s, e) => StartGuidedMappingClicked?.Invoke(s, e));
-            _mappingSection.Children.Add(StartGuidedMappingButton);
+            // The way back to picking a layout stays here, in the section that mapping mode shows.
+            _mappingSection.Children.Add(Row(StartGuidedMappingButton, Button("Change layout", (s, e) => ChangeLayoutClicked?.Invoke(s, e))));
             MappingPromptText = Text();
             _mappingSection.Children.Add(MappingPromptText);
             _guidedNextChannelButton = Button("No, next channel", (s, e) => GuidedNextChannelClicked?.Invoke(s, e));

@@ -899,12 +899,19 @@ namespace EVLEREN.SetupAssistant
         /// <summary>
         /// The primary action depends on the current workspace. Replay analyses a profile and then
         /// re-enters Replay so the license check runs again. Presets picks the 2-channel preset.
-        /// Generate goes to Presets. Anything else analyses and refreshes.
+        /// Generate goes to Presets. Anything else analyses and refreshes. In the locked view it is
+        /// the "Refresh license" button.
         /// </summary>
         private void RoutingDesignerWorkspacePrimaryButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
+                if (!BuildRoutingDesignerLicenseState().IsLicensed)
+                {
+                    RoutingDesignerRefreshLicenseButton_Click(sender, e);
+                    return;
+                }
+
                 if (string.Equals(_routingDesignerWorkspace, "Replay", StringComparison.OrdinalIgnoreCase))
                 {
                     AnalyzeSimHubChannelsProfileFromDialog();
@@ -942,12 +949,19 @@ namespace EVLEREN.SetupAssistant
 
         /// <summary>
         /// The secondary action opens the draft file for Replay, picks the 4 Corner preset for
-        /// Presets, and otherwise opens the draft folder.
+        /// Presets, and otherwise opens the draft folder. In the locked view it is the "Analyze
+        /// profile" button.
         /// </summary>
         private void RoutingDesignerWorkspaceSecondaryButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
+                if (!BuildRoutingDesignerLicenseState().IsLicensed)
+                {
+                    AnalyzeSimHubChannelsProfileFromDialog();
+                    return;
+                }
+
                 if (string.Equals(_routingDesignerWorkspace, "Replay", StringComparison.OrdinalIgnoreCase))
                 {
                     ViewMappingDraftFile();

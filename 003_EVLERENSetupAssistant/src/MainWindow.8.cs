@@ -137,11 +137,35 @@ namespace EVLEREN.SetupAssistant
             Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
             RigView.RigZoneClicked += RigView_RigZoneClicked;
             RigView.RigZoneRightClicked += RigView_RigZoneRightClicked;
+            RigView.RigOverviewControl.RigZoneHoverHintProvider = BuildRigZoneHoverHint;
             ConfigureGuidedPulseRepeatTimer();
             InitializePulseVisualPanel();
             WireSetupMappingPanelEvents();
             InitializeChannelOverrideChoices();
             TryStartSetupUpdateCheck();
+        }
+
+        /// <summary>
+        /// The rig view's hover hint: an unmapped zone tells how to map it; a mapped one names its
+        /// saved route and the effects that the best analysed profile sends to that channel.
+        /// </summary>
+        private string BuildRigZoneHoverHint(RigZoneInteractionEventArgs args)
+        {
+            string zone = RigSetupMappingCsv.FormatZoneDisplayName(args == null ? string.Empty : args.ZoneId);
+            PhysicalMapRoute route = LoadLatestPhysicalMapRoutes()
+                .FirstOrDefault(r => string.Equals((r.Shaker ?? string.Empty).Trim(), zone, StringComparison.OrdinalIgnoreCase));
+            if (route == null)
+                return BuildUnmappedRigZoneHoverHint(zone);
+
+            var lines = new List<string> { zone, route.Device + ", " + (route.Channel <= 0 ? "All" : "Ch " + route.Channel.ToString(CultureInfo.InvariantCulture)) };
+            List<string> labels = BuildProfileHoverRouteLabelsForChannel(GetBestProfileAnalysisResultForRoute(route), route.Channel);
+            if (labels.Count > 0)
+            {
+                lines.Add(string.Empty);
+                lines.AddRange(labels);
+            }
+
+            return string.Join(Environment.NewLine, lines);
         }
 
         /// <summary>
