@@ -13,10 +13,7 @@ namespace EVLEREN.Core.Codec
 
         public ChassisLoadOutputs Step(in ChassisLoadFrame frame, double deltaTimeSeconds, ref ChassisLoadState state)
         {
-            // Outside 1..250 ms the step is taken as 1/60 s, as the plugin does.
-            double dt = deltaTimeSeconds;
-            if (double.IsNaN(dt) || dt < 0.001 || dt > 0.25)
-                dt = 1.0 / 60.0;
+            double dt = SanitiseDeltaTime(deltaTimeSeconds);
 
             double alpha = 1.0 - System.Math.Exp(-dt / 0.08);
             double tensionAlpha = 1.0 - System.Math.Exp(-dt / 0.25);
@@ -42,6 +39,16 @@ namespace EVLEREN.Core.Codec
                 TensionPhase = state.TensionPhase,
                 FrequencyHz = BaselineFrequencyHz - 35.0 * state.TensionPhase,
             };
+        }
+
+        /// <summary>
+        /// Outside 1..250 ms the step is taken as 1/60 s, as the plugin does.
+        /// </summary>
+        internal static double SanitiseDeltaTime(double deltaTimeSeconds)
+        {
+            if (double.IsNaN(deltaTimeSeconds) || deltaTimeSeconds < 0.001 || deltaTimeSeconds > 0.25)
+                return 1.0 / 60.0;
+            return deltaTimeSeconds;
         }
 
         public void Reset(ref ChassisLoadState state)

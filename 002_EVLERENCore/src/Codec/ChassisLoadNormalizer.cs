@@ -96,7 +96,7 @@ namespace EVLEREN.Core.Codec
                 // second at a standstill and about ten seconds on the move.
                 double rightShare = (loadFR + loadRR) / loadTotal;
                 double rearShare = (loadRL + loadRR) / loadTotal;
-                double dt = input.DeltaTimeSeconds > 0.001 && input.DeltaTimeSeconds <= 0.25 ? input.DeltaTimeSeconds : 1.0 / 60.0;
+                double dt = ChassisLoadEngine.SanitiseDeltaTime(input.DeltaTimeSeconds);
                 double restAlpha = _restSplitKnown ? 1.0 - System.Math.Exp(-dt / (Safe(input.SpeedKmh) <= 1.0 ? 1.0 : 10.0)) : 1.0;
                 _restRightShare = MathUtil.Smooth(_restRightShare, rightShare, restAlpha);
                 _restRearShare = MathUtil.Smooth(_restRearShare, rearShare, restAlpha);
