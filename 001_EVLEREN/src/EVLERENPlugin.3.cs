@@ -76,11 +76,13 @@ namespace EVLEREN
             bool cancelled = false;
             bool created = false;
             DispatcherTimer timer = null;
+            System.Windows.RoutedEventHandler loadedHandler = null;
 
             System.Windows.RoutedEventHandler unloadedHandler = null;
             // Unloading may happen before the timer fires; setting cancelled makes a pending tick
             // do nothing, and the current control is told to shut down before the reference is
-            // dropped.
+            // dropped. The placeholder then goes back and Loaded is attached again, so the next
+            // showing builds a fresh control.
             unloadedHandler = delegate
             {
                 cancelled = true;
@@ -92,15 +94,18 @@ namespace EVLEREN
                 }
                 catch { }
                 _settingsControl = null;
+                created = false;
+                host.Content = placeholder;
+                try { host.Loaded -= loadedHandler; host.Loaded += loadedHandler; } catch { }
             };
             host.Unloaded += unloadedHandler;
 
-            System.Windows.RoutedEventHandler loadedHandler = null;
             loadedHandler = delegate
             {
                 // Loaded can fire again each time the host is shown; detaching here keeps a second
                 // timer from being started.
                 try { host.Loaded -= loadedHandler; } catch { }
+                cancelled = false;
 
                 try
                 {
