@@ -518,8 +518,8 @@ namespace EVLEREN
             // Each side panel extends outward by its width from its inner edge and is rotated
             // about that edge. The opposite signs mirror the two sides so both turn toward the
             // driver.
-            Fov_Vec2 leftOuter = leftCenter + Fov_Rotate2(new Fov_Vec2(-sW, 0.0), -sideAngleRad);
-            Fov_Vec2 rightOuter = rightCenter + Fov_Rotate2(new Fov_Vec2(+sW, 0.0), +sideAngleRad);
+            Fov_Vec2 leftOuter = leftCenter + Fov_Rotate2(new Fov_Vec2(-sW, 0.0), +sideAngleRad);
+            Fov_Vec2 rightOuter = rightCenter + Fov_Rotate2(new Fov_Vec2(+sW, 0.0), -sideAngleRad);
 
             // Atan2(X, Z) measures the angle from the straight-ahead Z axis, so left is negative
             // and right positive. The difference is the total span and is symmetric for equal
