@@ -273,9 +273,10 @@ namespace EVLEREN
                         score += ScoreNormalizedDeviceTextMatchForPluginOverview(NormalizeSetupAssistantDeviceMatchKey(value.ToString()), deviceKey, 1100);
                 }
 
-                // The 50-point bonus only breaks ties between otherwise similar files. By itself
-                // it is enough to keep a file with no device match above the zero cut-off.
-                if (cs["EffectToChannelsMapStore"] is JObject)
+                // The 50-point bonus only breaks ties between otherwise similar files. It is only
+                // added once the file already matches the device, so it never lifts a file with no
+                // device match above the zero cut-off.
+                if (score > 0 && cs["EffectToChannelsMapStore"] is JObject)
                     score += 50;
             }
             catch
