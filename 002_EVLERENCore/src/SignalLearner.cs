@@ -27,7 +27,7 @@ namespace EVLEREN.Core
         {
             _base = initial;
             _min = initial;
-            _max = initial;
+            _max = 0.0;
             _rangeTracker = 0.0;
             _prev = initial;
         }
