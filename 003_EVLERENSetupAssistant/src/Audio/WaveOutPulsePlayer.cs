@@ -94,6 +94,9 @@ namespace EVLEREN.SetupAssistant.Audio
         private static extern int waveOutWrite(IntPtr hWaveOut, IntPtr lpWaveOutHdr, uint uSize);
 
         [DllImport("winmm.dll")]
+        private static extern int waveOutReset(IntPtr hWaveOut);
+
+        [DllImport("winmm.dll")]
         private static extern int waveOutUnprepareHeader(IntPtr hWaveOut, IntPtr lpWaveOutHdr, uint uSize);
 
         [DllImport("winmm.dll")]
@@ -288,6 +291,8 @@ namespace EVLEREN.SetupAssistant.Audio
             }
             finally
             {
+                try { if (hWaveOut != IntPtr.Zero && prepared) waveOutReset(hWaveOut); } catch { }
+
                 try
                 {
                     // Unprepare only after a successful prepare, and before close; the flag stays
@@ -414,6 +419,8 @@ namespace EVLEREN.SetupAssistant.Audio
             }
             finally
             {
+                try { if (hWaveOut != IntPtr.Zero && prepared) waveOutReset(hWaveOut); } catch { }
+
                 try
                 {
                     if (hWaveOut != IntPtr.Zero && prepared && headerPtr != IntPtr.Zero)
