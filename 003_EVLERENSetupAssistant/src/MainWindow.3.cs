@@ -553,11 +553,11 @@ namespace EVLEREN.SetupAssistant
                     }
 
                     // A channel that is both front and rear takes the larger of the two gains. A
-                    // channel that only rear enables keeps the default 100 when compared with Max.
+                    // channel that only rear enables takes the rear gain.
                     if (rear.Contains(channel) && sourceB.Enabled)
                     {
+                        gain = enabled ? Math.Max(gain, sourceB.Gain) : sourceB.Gain;
                         enabled = true;
-                        gain = Math.Max(gain, sourceB.Gain);
                     }
 
                     string label = preserveLabelLikeOutputs
