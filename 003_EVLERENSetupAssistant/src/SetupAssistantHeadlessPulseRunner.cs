@@ -136,7 +136,7 @@ namespace EVLEREN.SetupAssistant
 
                 if (anthem)
                 {
-                    Task anthemTask = PlayBelgianAnthemHintAsync(backend, device, strength, AudioPulseTarget.All) ?? Task.FromResult<int>(0);
+                    Task anthemTask = PlayBelgianAnthemHintAsync(backend, device, strength, target) ?? Task.FromResult<int>(0);
                     // 28 s covers the whole sequence: the note durations add up to about 11.8 s
                     // and the gaps to about 0.8 s, which leaves headroom for backend start-up. The
                     // single pulse below gets 6 s.
