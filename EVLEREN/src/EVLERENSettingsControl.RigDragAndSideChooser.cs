@@ -766,7 +766,7 @@ namespace EVLEREN
         {
             // Overview ML/MR chooser is a navigation graphic: seat-bottom and backrest
             // setup keys lead to their side pad detail.
-            // Keep this mapping in Plugin.UI.Rig.cs, not in hit geometry or setup-zone packet code.
+            // Keep this mapping in EVLERENSettingsControl.RigDragAndSideChooser.cs, not in hit geometry or setup-zone packet code.
             try
             {
                 string trimmed = (setupKey ?? string.Empty).Trim();
