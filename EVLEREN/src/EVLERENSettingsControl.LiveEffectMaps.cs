@@ -22,7 +22,7 @@ namespace EVLEREN
 {
     public partial class EVLERENSettingsControl : UserControl, System.Windows.Markup.IComponentConnector
     {
-        private static void AppendManualSimHubD290BassShakersLiveRoutingSummaryForPluginOverview(List<string> lines, object manager)
+        private static void AppendManualSimHubBassShakersLiveRoutingSummaryForPluginOverview(List<string> lines, object manager)
         {
             if (lines == null)
             {

@@ -135,7 +135,7 @@ namespace EVLEREN
                 lines.Add("- " + path + item.Name + " = " + DescribeManualSimHubProbeObjectForPluginOverview(item.Value));
         }
 
-        private static void AppendManualSimHubD289SimpleMemberSnapshotForPluginOverview(List<string> lines, string path, object value, string prefix, int max)
+        private static void AppendManualSimHubSimpleMemberSnapshotForPluginOverview(List<string> lines, string path, object value, string prefix, int max)
         {
             if (lines == null)
                 return;
@@ -154,7 +154,7 @@ namespace EVLEREN
         /// <summary>
         /// The type of a sound output manager, its plain members, and the items of its collections.
         /// </summary>
-        private static void AppendManualSimHubD289SoundOutputManagerShapeForPluginOverview(List<string> lines, string path, object value)
+        private static void AppendManualSimHubSoundOutputManagerShapeForPluginOverview(List<string> lines, string path, object value)
         {
             if (lines == null || value == null)
                 return;

@@ -668,7 +668,7 @@ namespace EVLEREN
             {
                 // A failing routing summary adds its error to the file, so the file is still
                 // written.
-                AppendManualSimHubD290BassShakersLiveRoutingSummaryForPluginOverview(lines, manager);
+                AppendManualSimHubBassShakersLiveRoutingSummaryForPluginOverview(lines, manager);
             }
             catch (Exception ex)
             {

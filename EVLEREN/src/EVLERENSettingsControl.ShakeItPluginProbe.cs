@@ -440,7 +440,7 @@ namespace EVLEREN
         /// This probe looks only at the bass shaker plugin. It first searches the plugin list, and
         /// if that finds nothing it searches delegate targets in GeneratedActions.
         /// </summary>
-        private static void AppendManualSimHubD289BassShakersLiveMapShapeProbeForPluginOverview(List<string> lines, object manager)
+        private static void AppendManualSimHubBassShakersLiveMapShapeProbeForPluginOverview(List<string> lines, object manager)
         {
             if (lines == null) return;
 
@@ -457,10 +457,10 @@ namespace EVLEREN
                     return;
                 }
 
-                var bassPlugin = FindManualSimHubD289BassShakersPluginInstanceForPluginOverview(manager);
+                var bassPlugin = FindManualSimHubBassShakersPluginInstanceForPluginOverview(manager);
                 if (bassPlugin == null)
                 {
-                    bassPlugin = FindManualSimHubD289BassShakersPluginFromGeneratedActionsForPluginOverview(manager);
+                    bassPlugin = FindManualSimHubBassShakersPluginFromGeneratedActionsForPluginOverview(manager);
                 }
 
                 if (bassPlugin == null)
@@ -471,7 +471,7 @@ namespace EVLEREN
                 }
 
                 lines.Add("Bass plugin: " + DescribeManualSimHubProbeObjectForPluginOverview(bassPlugin));
-                AppendManualSimHubD289SimpleMemberSnapshotForPluginOverview(lines, "BassPlugin", bassPlugin, "  ", 42);
+                AppendManualSimHubSimpleMemberSnapshotForPluginOverview(lines, "BassPlugin", bassPlugin, "  ", 42);
 
                 var roots = new List<NamedObjectForPluginOverview>();
                 AddManualSimHubCandidateRootFromMemberForPluginOverview(roots, "BassPlugin", bassPlugin, "Output");
@@ -534,7 +534,7 @@ namespace EVLEREN
                 // At most 6 manager roots are described, in the order they were found.
                 foreach (var root in soundOutputManagerRoots.Take(6))
                 {
-                    AppendManualSimHubD289SoundOutputManagerShapeForPluginOverview(lines, root.Name, root.Value);
+                    AppendManualSimHubSoundOutputManagerShapeForPluginOverview(lines, root.Name, root.Value);
                 }
             }
             catch (Exception ex)
@@ -545,7 +545,7 @@ namespace EVLEREN
             lines.Add(string.Empty);
         }
 
-        private static object FindManualSimHubD289BassShakersPluginInstanceForPluginOverview(object manager)
+        private static object FindManualSimHubBassShakersPluginInstanceForPluginOverview(object manager)
         {
             try
             {
@@ -577,7 +577,7 @@ namespace EVLEREN
             return null;
         }
 
-        private static object FindManualSimHubD289BassShakersPluginFromGeneratedActionsForPluginOverview(object manager)
+        private static object FindManualSimHubBassShakersPluginFromGeneratedActionsForPluginOverview(object manager)
         {
             try
             {

@@ -755,11 +755,11 @@ namespace EVLEREN
                 if (manager == null || candidates == null)
                     return;
 
-                var soundPlugin = FindManualSimHubD289BassShakersPluginInstanceForPluginOverview(manager);
+                var soundPlugin = FindManualSimHubBassShakersPluginInstanceForPluginOverview(manager);
                 // If the plugin instance cannot be found directly, a second lookup is tried
                 // through the manager's generated actions.
                 if (soundPlugin == null)
-                    soundPlugin = FindManualSimHubD289BassShakersPluginFromGeneratedActionsForPluginOverview(manager);
+                    soundPlugin = FindManualSimHubBassShakersPluginFromGeneratedActionsForPluginOverview(manager);
 
                 if (soundPlugin == null)
                     return;

@@ -194,8 +194,9 @@ namespace EVLEREN
 
         public void PrepareForHostShutdown()
         {
-            // Single shutdown owner for path 02A/02B. No timer may keep touching
-            // WPF controls after SimHub starts disposing the plugin settings view.
+            // Single shutdown owner for the control's own Unloaded and the plugin's settings host.
+            // No timer may keep touching WPF controls after SimHub starts disposing the plugin
+            // settings view.
             try { _rigOverviewStatusResetTimer.Stop(); } catch { }
             try { _setupAssistantMapRefreshTimer.Stop(); } catch { }
             try { _pulvisWaveTimer.Stop(); } catch { }
