@@ -573,12 +573,12 @@ namespace EVLEREN
                 UpdatePulvisPanelVisibilityForRigMode();
                 SetSharedRigOverviewFovMode(true);
                 TrySyncSharedPluginRootActiveView(EvlerenUiViewId.RigFov);
-                bool sharedFovShown = TryEnsureSharedRigFovVisibleCanary();
+                bool sharedFovShown = TryEnsureSharedRigFov();
                 if (sharedFovShown)
                 {
                     string fovShowOutcome;
                     sharedFovShown = EVLEREN.UI.EvlerenPluginVisibleSurfaceConsumptionAdapter.TryShowVisibleFov(
-                        _sharedRigFovVisibleCanary,
+                        _sharedRigFov,
                         this.DataContext,
                         EVLEREN.UI.EvlerenUiHostProfiles.SimHubPluginFull(),
                         SetLegacyRigFovLayerFallbackActive,
@@ -597,8 +597,8 @@ namespace EVLEREN
                 SyncRigFovInputsToPlugin();
                 Plugin?.ComputeFov();
                 UpdateRigFovVisuals();
-                if (sharedFovShown && _sharedRigFovVisibleCanary != null)
-                    _sharedRigFovVisibleCanary.RefreshVisuals();
+                if (sharedFovShown && _sharedRigFov != null)
+                    _sharedRigFov.RefreshVisuals();
                 Plugin?.NotifySettingsUiChanged();
                 UpdateRigTuningNavigationHint();
             }
@@ -608,7 +608,7 @@ namespace EVLEREN
                 // some FOV surface stays visible.
                 string fovHideOutcome;
                 EVLEREN.UI.EvlerenPluginVisibleSurfaceConsumptionAdapter.TryHideVisibleFov(
-                    _sharedRigFovVisibleCanary,
+                    _sharedRigFov,
                     SetLegacyRigFovLayerFallbackActive,
                     out fovHideOutcome);
                 SetLegacyRigFovLayerFallbackActive(true);
@@ -624,7 +624,7 @@ namespace EVLEREN
                 _rigFovViewVisible = false;
                 string fovHideOutcome;
                 EVLEREN.UI.EvlerenPluginVisibleSurfaceConsumptionAdapter.TryHideVisibleFov(
-                    _sharedRigFovVisibleCanary,
+                    _sharedRigFov,
                     SetLegacyRigFovLayerFallbackActive,
                     out fovHideOutcome);
                 SetRigOverviewTopViewObjectsVisibleForFov(true);
@@ -707,10 +707,10 @@ namespace EVLEREN
                         if (object.ReferenceEquals(child, RigFovIntegratedLayer))
                             continue;
 
-                        if (object.ReferenceEquals(child, _sharedRigFovVisibleCanary))
+                        if (object.ReferenceEquals(child, _sharedRigFov))
                             continue;
 
-                        if (object.ReferenceEquals(child, _sharedRigOverviewVisibleCanary))
+                        if (object.ReferenceEquals(child, _sharedRigOverview))
                             continue;
 
                         if (object.ReferenceEquals(child, RigFovCameraButton))

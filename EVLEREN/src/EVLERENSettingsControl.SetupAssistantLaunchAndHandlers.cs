@@ -26,12 +26,12 @@ namespace EVLEREN
         private const string SetupAssistantExecutableName = "EVLEREN.SetupAssistant.exe";
 
         private bool _rigFovViewVisible;
-        private EvlerenRigOverviewControl _sharedRigOverviewVisibleCanary;
-        private bool _sharedRigOverviewVisibleCanaryInstallAttempted;
-        private EvlerenRigFovControl _sharedRigFovVisibleCanary;
-        private bool _sharedRigFovVisibleCanaryInstallAttempted;
-        private EvlerenRigDetailControl _sharedRigDetailVisibleCanary;
-        private bool _sharedRigDetailVisibleCanaryInstallAttempted;
+        private EvlerenRigOverviewControl _sharedRigOverview;
+        private bool _sharedRigOverviewInstallAttempted;
+        private EvlerenRigFovControl _sharedRigFov;
+        private bool _sharedRigFovInstallAttempted;
+        private EvlerenRigDetailControl _sharedRigDetail;
+        private bool _sharedRigDetailInstallAttempted;
         private bool _sharedRigFovOwnershipHandoffApplied;
         private bool _sharedPluginRootWarmupProbeStarted;
         private bool _sharedPluginRootEventBridgeInstalled;

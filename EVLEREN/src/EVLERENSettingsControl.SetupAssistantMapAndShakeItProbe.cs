@@ -191,16 +191,16 @@ namespace EVLEREN
             {
                 // The overview is created lazily. If creating it fails, there is nothing to
                 // update.
-                if (_sharedRigOverviewVisibleCanary == null)
+                if (_sharedRigOverview == null)
                 {
-                    TryInstallSharedRigOverviewVisibleCanary();
-                    if (_sharedRigOverviewVisibleCanary == null) return;
+                    TryInstallSharedRigOverview();
+                    if (_sharedRigOverview == null) return;
                 }
 
                 var zones = LoadSetupAssistantPhysicalZonesForPluginOverview();
 
-                _sharedRigOverviewVisibleCanary.SetSetupLayoutSelectionMode(false);
-                _sharedRigOverviewVisibleCanary.SetInstalledSetupZones(zones);
+                _sharedRigOverview.SetSetupLayoutSelectionMode(false);
+                _sharedRigOverview.SetInstalledSetupZones(zones);
                 SetSharedRigOverviewFovMode(_rigFovViewVisible);
 
                 try
@@ -208,13 +208,13 @@ namespace EVLEREN
                     // The same update runs again at Loaded priority, after pending layout and
                     // render work. It rereads the files, so changes made in the meantime are
                     // picked up and the view state is set again after any reset during loading.
-                    _sharedRigOverviewVisibleCanary.Dispatcher.BeginInvoke(new Action(() =>
+                    _sharedRigOverview.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         try
                         {
                             var latestZones = LoadSetupAssistantPhysicalZonesForPluginOverview();
-                            _sharedRigOverviewVisibleCanary.SetSetupLayoutSelectionMode(false);
-                            _sharedRigOverviewVisibleCanary.SetInstalledSetupZones(latestZones);
+                            _sharedRigOverview.SetSetupLayoutSelectionMode(false);
+                            _sharedRigOverview.SetInstalledSetupZones(latestZones);
                             SetSharedRigOverviewFovMode(_rigFovViewVisible);
                         }
                         catch

@@ -406,18 +406,18 @@ namespace EVLEREN
             try { HideRigDetailHoverInfo(); } catch { }
             try
             {
-                if (SharedPluginRootLazySmokeMount != null
-                    && SharedPluginRootLazySmokeMount.RigOverviewControl != null)
+                if (SharedPluginRoot != null
+                    && SharedPluginRoot.RigOverviewControl != null)
                 {
-                    SharedPluginRootLazySmokeMount.RigOverviewControl.ClearHostFloatingHintImmediate();
+                    SharedPluginRoot.RigOverviewControl.ClearHostFloatingHintImmediate();
                 }
             }
             catch { }
             try
             {
-                if (_sharedRigOverviewVisibleCanary != null)
+                if (_sharedRigOverview != null)
                 {
-                    _sharedRigOverviewVisibleCanary.ClearHostFloatingHintImmediate();
+                    _sharedRigOverview.ClearHostFloatingHintImmediate();
                 }
             }
             catch { }

@@ -88,16 +88,16 @@ namespace EVLEREN
             try
             {
                 EvlerenUiRootCarrierAdapter.TryWarmPluginRootSurface(
-                    SharedPluginRootLazySmokeMount,
+                    SharedPluginRoot,
                     delegate
                     {
                         // Once the root surface is warm, the event bridge, overview, FOV handoff
                         // and detail are installed in this order.
                         EvlerenUiRootCarrierAdapter.TryRunRootPostSurfaceInstallSteps(
                             InstallSharedPluginRootEventBridge,
-                            TryInstallSharedRigOverviewVisibleCanary,
+                            TryInstallSharedRigOverview,
                             TryWarmSharedRigFovOwnershipHandoff,
-                            TryInstallSharedRigDetailVisibleCanary,
+                            TryInstallSharedRigDetail,
                             out _);
                     },
                     out _,
@@ -115,7 +115,7 @@ namespace EVLEREN
                 if (_sharedPluginRootEventBridgeInstalled) return;
 
                 if (!EvlerenUiRootCarrierAdapter.TryAttachRootEventHandlers(
-                        SharedPluginRootLazySmokeMount,
+                        SharedPluginRoot,
                         SharedPluginRoot_RigZoneClicked,
                         SharedPluginRoot_RigZoneRightClicked,
                         SharedPluginRoot_ActiveViewChanged,
@@ -285,7 +285,7 @@ namespace EVLEREN
                         // rebuilt on every 1.5 second tick.
                         if (stamp <= _setupAssistantLastMapRefreshStampUtc) return;
                         _setupAssistantLastMapRefreshStampUtc = stamp;
-                        TryInstallSharedRigOverviewVisibleCanary();
+                        TryInstallSharedRigOverview();
                         ApplySetupAssistantPhysicalMapToPluginOverview();
                         RefreshPulvisIdlePanel();
                     }
@@ -296,7 +296,7 @@ namespace EVLEREN
                 {
                     try
                     {
-                        TryInstallSharedRigOverviewVisibleCanary();
+                        TryInstallSharedRigOverview();
                         ApplySetupAssistantPhysicalMapToPluginOverview();
                         RefreshPulvisIdlePanel();
                         // The stamp is taken after the refresh so the next timer tick does not
@@ -309,7 +309,7 @@ namespace EVLEREN
                         // afterwards for the same reason as above.
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            TryInstallSharedRigOverviewVisibleCanary();
+                            TryInstallSharedRigOverview();
                             ApplySetupAssistantPhysicalMapToPluginOverview();
                             RefreshPulvisIdlePanel();
                             _setupAssistantLastMapRefreshStampUtc = GetSetupAssistantSharedStateStampForPluginOverview();
@@ -324,7 +324,7 @@ namespace EVLEREN
                     {
                         if (IsVisible)
                         {
-                            TryInstallSharedRigOverviewVisibleCanary();
+                            TryInstallSharedRigOverview();
                             ApplySetupAssistantPhysicalMapToPluginOverview();
                             RefreshPulvisIdlePanel();
                             _setupAssistantLastMapRefreshStampUtc = GetSetupAssistantSharedStateStampForPluginOverview();
@@ -342,20 +342,20 @@ namespace EVLEREN
             catch { }
         }
 
-        private void TryInstallSharedRigOverviewVisibleCanary()
+        private void TryInstallSharedRigOverview()
         {
             try
             {
-                if (_sharedRigOverviewVisibleCanary != null) return;
+                if (_sharedRigOverview != null) return;
                 // A previous attempt only blocks reinstall while the canvas is missing; once
                 // RigOverviewCanvas exists the flag is cleared, so every call retries until an
                 // overview control is actually stored.
-                if (_sharedRigOverviewVisibleCanaryInstallAttempted && RigOverviewCanvas != null)
+                if (_sharedRigOverviewInstallAttempted && RigOverviewCanvas != null)
                 {
-                    _sharedRigOverviewVisibleCanaryInstallAttempted = false;
+                    _sharedRigOverviewInstallAttempted = false;
                 }
 
-                _sharedRigOverviewVisibleCanaryInstallAttempted = true;
+                _sharedRigOverviewInstallAttempted = true;
 
                 if (RigOverviewCanvas == null) return;
 
@@ -374,15 +374,15 @@ namespace EVLEREN
                     return;
                 }
 
-                _sharedRigOverviewVisibleCanary = overviewControl;
-                _sharedRigOverviewVisibleCanary.UseCursorFloatingHints = true;
-                _sharedRigOverviewVisibleCanary.RigZoneHoverHintProvider = (RigZoneInteractionEventArgs args) => BuildPluginRigZoneHoverHint(args);
+                _sharedRigOverview = overviewControl;
+                _sharedRigOverview.UseCursorFloatingHints = true;
+                _sharedRigOverview.RigZoneHoverHintProvider = (RigZoneInteractionEventArgs args) => BuildPluginRigZoneHoverHint(args);
                 // Removing the handler before adding it keeps it attached once, even if this setup
                 // runs again for the same control.
-                _sharedRigOverviewVisibleCanary.FloatingHintVisibilityChanged -= SharedRigOverviewFloatingHintVisibilityChanged;
-                _sharedRigOverviewVisibleCanary.FloatingHintVisibilityChanged += SharedRigOverviewFloatingHintVisibilityChanged;
-                _sharedRigOverviewVisibleCanary.SetTopViewVerticalOffset(0.0);
-                _sharedRigOverviewVisibleCanary.ClearHostFloatingHintImmediate();
+                _sharedRigOverview.FloatingHintVisibilityChanged -= SharedRigOverviewFloatingHintVisibilityChanged;
+                _sharedRigOverview.FloatingHintVisibilityChanged += SharedRigOverviewFloatingHintVisibilityChanged;
+                _sharedRigOverview.SetTopViewVerticalOffset(0.0);
+                _sharedRigOverview.ClearHostFloatingHintImmediate();
                 InstallSharedRigOverviewBlankSpaceClickBridge();
                 SetSharedRigOverviewFovMode(_rigFovViewVisible);
                 ApplySetupAssistantPhysicalMapToPluginOverview();
@@ -392,7 +392,7 @@ namespace EVLEREN
             {
                 // Clearing the field after a failure lets the next call try the install again,
                 // since a null control is what allows reinstall.
-                _sharedRigOverviewVisibleCanary = null;
+                _sharedRigOverview = null;
             }
         }
 
@@ -400,12 +400,12 @@ namespace EVLEREN
         {
             try
             {
-                if (_sharedRigOverviewVisibleCanary == null) return;
+                if (_sharedRigOverview == null) return;
 
                 // Same unsubscribe-then-subscribe pattern, so repeated installs never stack click
                 // handlers.
-                _sharedRigOverviewVisibleCanary.PreviewMouseLeftButtonDown -= SharedVisibleRigOverview_PreviewMouseLeftButtonDown;
-                _sharedRigOverviewVisibleCanary.PreviewMouseLeftButtonDown += SharedVisibleRigOverview_PreviewMouseLeftButtonDown;
+                _sharedRigOverview.PreviewMouseLeftButtonDown -= SharedVisibleRigOverview_PreviewMouseLeftButtonDown;
+                _sharedRigOverview.PreviewMouseLeftButtonDown += SharedVisibleRigOverview_PreviewMouseLeftButtonDown;
             }
             catch { }
         }
@@ -434,8 +434,8 @@ namespace EVLEREN
             try
             {
                 return source != null
-                       && _sharedRigOverviewVisibleCanary != null
-                       && IsSourceInsideElement(source, _sharedRigOverviewVisibleCanary);
+                       && _sharedRigOverview != null
+                       && IsSourceInsideElement(source, _sharedRigOverview);
             }
             catch
             {
@@ -451,7 +451,7 @@ namespace EVLEREN
         {
             try
             {
-                return _sharedRigOverviewVisibleCanary != null
+                return _sharedRigOverview != null
                        && !_rigFovViewVisible
                        && !IsRigTuningOverlayVisible();
             }
@@ -516,8 +516,8 @@ namespace EVLEREN
         {
             try
             {
-                if (source == null || _sharedRigOverviewVisibleCanary == null) return false;
-                if (!IsSourceInsideElement(source, _sharedRigOverviewVisibleCanary)) return false;
+                if (source == null || _sharedRigOverview == null) return false;
+                if (!IsSourceInsideElement(source, _sharedRigOverview)) return false;
 
                 var cursor = source;
                 while (cursor != null)
@@ -549,7 +549,7 @@ namespace EVLEREN
                         }
                     }
 
-                    if (ReferenceEquals(cursor, _sharedRigOverviewVisibleCanary))
+                    if (ReferenceEquals(cursor, _sharedRigOverview))
                     {
                         return true;
                     }
@@ -580,7 +580,7 @@ namespace EVLEREN
             try
             {
                 EvlerenPluginVisibleSurfaceConsumptionAdapter.TrySetVisibleOverviewFovMode(
-                    _sharedRigOverviewVisibleCanary,
+                    _sharedRigOverview,
                     active,
                     out _);
             }
@@ -596,7 +596,7 @@ namespace EVLEREN
                 EvlerenPluginVisibleSurfaceConsumptionAdapter.TryPrepareVisibleFovOwnership(
                     () => _sharedRigFovOwnershipHandoffApplied,
                     () => _sharedRigFovOwnershipHandoffApplied = true,
-                    TryEnsureSharedRigFovVisibleCanary,
+                    TryEnsureSharedRigFov,
                     SetLegacyRigFovLayerFallbackActive,
                     TrySyncSharedPluginRootActiveView,
                     out _);
@@ -604,7 +604,7 @@ namespace EVLEREN
             catch (Exception) { }
         }
 
-        private void TryInstallSharedRigDetailVisibleCanary()
+        private void TryInstallSharedRigDetail()
         {
             try
             {
@@ -617,8 +617,8 @@ namespace EVLEREN
                 }
 
                 EvlerenPluginVisibleSurfaceConsumptionAdapter.TryPrepareVisibleDetail(
-                    () => _sharedRigDetailVisibleCanaryInstallAttempted,
-                    () => _sharedRigDetailVisibleCanaryInstallAttempted = true,
+                    () => _sharedRigDetailInstallAttempted,
+                    () => _sharedRigDetailInstallAttempted = true,
                     RigTuningOverlay,
                     RigTuningDetailCanvas,
                     additionalOwnedElements,
@@ -626,7 +626,7 @@ namespace EVLEREN
                     EvlerenUiHostProfiles.SimHubPluginFull(),
                     SharedPluginRoot_HostCommandRequested,
                     SharedVisibleRigDetail_ViewRequested,
-                    value => _sharedRigDetailVisibleCanary = value,
+                    value => _sharedRigDetail = value,
                     TrySyncSharedPluginRootDetailViewForCurrentRigState,
                     TrySyncSharedVisibleRigDetailOwnershipForCurrentRigState,
                     out var detailControl,
@@ -635,7 +635,7 @@ namespace EVLEREN
             catch (Exception)
             {
                 // A failed detail install leaves no control recorded.
-                _sharedRigDetailVisibleCanary = null;
+                _sharedRigDetail = null;
             }
         }
 
@@ -663,7 +663,7 @@ namespace EVLEREN
             try
             {
                 EvlerenUiRootCarrierAdapter.TrySyncRootActiveView(
-                    SharedPluginRootLazySmokeMount,
+                    SharedPluginRoot,
                     viewId,
                     out _);
             }
@@ -675,7 +675,7 @@ namespace EVLEREN
             try
             {
                 return EvlerenUiRootCarrierAdapter.TryRequestRootNavigateToView(
-                    SharedPluginRootLazySmokeMount,
+                    SharedPluginRoot,
                     viewId,
                     out _);
             }
@@ -706,7 +706,7 @@ namespace EVLEREN
             try
             {
                 EvlerenPluginVisibleSurfaceConsumptionAdapter.TrySyncVisibleDetailOwnershipFromLegacyState(
-                    _sharedRigDetailVisibleCanary,
+                    _sharedRigDetail,
                     DataContext,
                     EvlerenUiHostProfiles.SimHubPluginFull(),
                     _rigFovViewVisible,
@@ -724,7 +724,7 @@ namespace EVLEREN
             try
             {
                 EvlerenPluginVisibleSurfaceConsumptionAdapter.TryClearVisibleDetailOwnership(
-                    _sharedRigDetailVisibleCanary,
+                    _sharedRigDetail,
                     out _);
             }
             catch { }
@@ -742,15 +742,15 @@ namespace EVLEREN
             catch { }
         }
 
-        private bool TryEnsureSharedRigFovVisibleCanary()
+        private bool TryEnsureSharedRigFov()
         {
             try
             {
                 // Returns true when the FOV control exists; installation is tried only once, so
                 // after a failed attempt this keeps returning false without retrying.
-                if (_sharedRigFovVisibleCanary != null) return true;
-                if (_sharedRigFovVisibleCanaryInstallAttempted) return false;
-                _sharedRigFovVisibleCanaryInstallAttempted = true;
+                if (_sharedRigFov != null) return true;
+                if (_sharedRigFovInstallAttempted) return false;
+                _sharedRigFovInstallAttempted = true;
 
                 if (!EvlerenPluginVisibleSurfaceConsumptionAdapter.TryInstallVisibleFov(
                         RigOverviewCanvas,
@@ -764,14 +764,14 @@ namespace EVLEREN
                     return false;
                 }
 
-                _sharedRigFovVisibleCanary = fovControl;
+                _sharedRigFov = fovControl;
                 return true;
             }
             catch (Exception)
             {
                 // On an exception the field is cleared so a half-set control is never treated as
                 // installed.
-                _sharedRigFovVisibleCanary = null;
+                _sharedRigFov = null;
                 return false;
             }
         }
