@@ -570,7 +570,7 @@ namespace EVLEREN
                 _currentRigDetailLabel = "FOV Advisor";
 
                 SetRigOverviewTopViewObjectsVisibleForFov(false);
-                UpdatePulvisPanelVisibilityForRigMode();
+                UpdatePulseVisualPanelVisibilityForRigMode();
                 SetSharedRigOverviewFovMode(true);
                 TrySyncSharedPluginRootActiveView(EvlerenUiViewId.RigFov);
                 bool sharedFovShown = TryEnsureSharedRigFov();
@@ -628,7 +628,7 @@ namespace EVLEREN
                     SetLegacyRigFovLayerFallbackActive,
                     out fovHideOutcome);
                 SetRigOverviewTopViewObjectsVisibleForFov(true);
-                UpdatePulvisPanelVisibilityForRigMode();
+                UpdatePulseVisualPanelVisibilityForRigMode();
                 SetSharedRigOverviewFovMode(false);
                 TrySyncSharedPluginRootActiveView(EvlerenUiViewId.RigOverview);
                 // The state and labels go back to Overview only if FOV was the current state. A

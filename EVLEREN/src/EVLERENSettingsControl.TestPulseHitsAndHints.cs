@@ -68,7 +68,7 @@ namespace EVLEREN
             ShowRigFloatingNavHint(args, text, isBlankSpaceHint: false);
         }
 
-        private sealed class PulvisMappingSummary
+        private sealed class PulseVisualMappingSummary
         {
             /// <summary>
             /// Defaults shown before any shaker output has been mapped.

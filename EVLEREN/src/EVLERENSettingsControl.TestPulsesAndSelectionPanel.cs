@@ -444,11 +444,11 @@ namespace EVLEREN
                     || string.IsNullOrWhiteSpace(routeLabel))
                 {
                     string missingRouteMessage = "Sequence active ::: no saved mapping for " + normalizedZoneId;
-                    BeginPulvisAnthemVisualization(normalizedZoneId, missingRouteMessage);
+                    BeginAnthemVisualization(normalizedZoneId, missingRouteMessage);
                     return missingRouteMessage;
                 }
 
-                BeginPulvisAnthemVisualization(normalizedZoneId, routeLabel);
+                BeginAnthemVisualization(normalizedZoneId, routeLabel);
 
                 string executablePath = FindOrPromptForSetupAssistantExecutablePath();
                 if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
@@ -480,7 +480,7 @@ namespace EVLEREN
                 // normally.
                 try
                 {
-                    BeginPulvisAnthemVisualization(zoneId, "Sequence active ::: launch failed");
+                    BeginAnthemVisualization(zoneId, "Sequence active ::: launch failed");
                 }
                 catch
                 {
@@ -540,7 +540,7 @@ namespace EVLEREN
                 _lastPluginMappedAudioPulseHint = "Pulsing : " + routeLabel;
                 // The pulse visualization starts only after Process.Start returned. A throw from
                 // the launch skips it and gives a "Pulse failed" hint instead.
-                BeginPulvisPulseVisualization(_lastPluginMappedAudioPulseZoneId, routeLabel);
+                BeginPulseVisualization(_lastPluginMappedAudioPulseZoneId, routeLabel);
                 return _lastPluginMappedAudioPulseHint;
             }
             catch (Exception ex)

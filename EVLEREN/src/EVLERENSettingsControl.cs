@@ -22,7 +22,7 @@ namespace EVLEREN
 {
     public partial class EVLERENSettingsControl : System.Windows.Controls.UserControl
     {
-        // Shared RigProfileE02 panel controls.
+        // Shared EVLEREN.UI panel controls.
         private StackPanel RigD7AdvancedContentPanel => RigSelectedHandlePanel?.AdvancedContentPanelTarget;
 
         private TextBlock RigD7AdvancedEmptyText => RigSelectedHandlePanel?.AdvancedEmptyTextTarget;
@@ -103,15 +103,15 @@ namespace EVLEREN
         private DateTime _anthemLastCountedUtc = DateTime.MinValue;
         private DateTime _anthemLastTriggeredUtc = DateTime.MinValue;
         private readonly EVLEREN.Core.Setup.RigTestPulseBridge _rigTestPulseBridge = new EVLEREN.Core.Setup.RigTestPulseBridge();
-        private readonly DispatcherTimer _pulvisWaveTimer = new DispatcherTimer();
-        private DateTime _pulvisPulseStartUtc = DateTime.MinValue;
-        private DateTime _pulvisIdleStartUtc = DateTime.MinValue;
-        private double _pulvisPulseDurationSeconds = 0.75;
-        private string _pulvisActiveRouteText = string.Empty;
-        private string _pulvisActiveZoneText = string.Empty;
-        private string _pulvisLastRouteText = string.Empty;
-        private string _pulvisLastZoneText = string.Empty;
-        private string _pulvisTitleFullText = string.Empty;
+        private readonly DispatcherTimer _pulseVisualWaveTimer = new DispatcherTimer();
+        private DateTime _pulseVisualPulseStartUtc = DateTime.MinValue;
+        private DateTime _pulseVisualIdleStartUtc = DateTime.MinValue;
+        private double _pulseVisualPulseDurationSeconds = 0.75;
+        private string _pulseVisualActiveRouteText = string.Empty;
+        private string _pulseVisualActiveZoneText = string.Empty;
+        private string _pulseVisualLastRouteText = string.Empty;
+        private string _pulseVisualLastZoneText = string.Empty;
+        private string _pulseVisualTitleFullText = string.Empty;
         private double _rigD6DragStartValue = 0.5;
         private string _rigD6ActiveGroup = "RoadFeelFront";
         private double _rigD6RoadFeelFront = 0.5;
@@ -171,7 +171,7 @@ namespace EVLEREN
             InstallSharedPluginRootWarmupProbe();
             InstallSetupAssistantMapRefreshHooks();
             InitializeRigOverviewStatusHint();
-            InitializePulvisPanel();
+            InitializePulseVisualPanel();
             TryLoadBannerImage();
             InitializeRigViewSelection();
         }
@@ -199,7 +199,7 @@ namespace EVLEREN
             // settings view.
             try { _rigOverviewStatusResetTimer.Stop(); } catch { }
             try { _setupAssistantMapRefreshTimer.Stop(); } catch { }
-            try { _pulvisWaveTimer.Stop(); } catch { }
+            try { _pulseVisualWaveTimer.Stop(); } catch { }
             try { StopD7PanelSliderRepeat(); } catch { }
             try { StopD6PedalPressLoop(_rigD7PedalPressTarget, _rigD7PedalPressFullTop, _rigD7PedalPressFullHeight); } catch { }
             try
@@ -231,20 +231,20 @@ namespace EVLEREN
             }
         }
 
-        private void InitializePulvisPanel()
+        private void InitializePulseVisualPanel()
         {
             try
             {
-                _pulvisIdleStartUtc = DateTime.UtcNow;
+                _pulseVisualIdleStartUtc = DateTime.UtcNow;
 
-                if (PulvisPanel != null)
+                if (PulseVisualPanel != null)
                 {
                     // When a pulse ends, the layer is restored before the idle text is refreshed,
                     // so the refreshed panel does not come back at a different z-order.
-                    PulvisPanel.PulseEnded += (_, __) =>
+                    PulseVisualPanel.PulseEnded += (_, __) =>
                     {
-                        try { ApplyPulvisNormalLayer(); } catch { }
-                        try { RefreshPulvisIdlePanel(); } catch { }
+                        try { ApplyPulseVisualNormalLayer(); } catch { }
+                        try { RefreshPulseVisualIdlePanel(); } catch { }
                     };
                 }
 
@@ -253,10 +253,10 @@ namespace EVLEREN
                 // at construction time.
                 this.Loaded += (_, __) =>
                 {
-                    RefreshPulvisIdlePanel();
+                    RefreshPulseVisualIdlePanel();
                 };
 
-                RefreshPulvisIdlePanel();
+                RefreshPulseVisualIdlePanel();
             }
             catch
             {
@@ -267,100 +267,100 @@ namespace EVLEREN
         {
             try
             {
-                // Shared RigProfileE02 helper can signal the hover chip show/hide state.
+                // Shared EVLEREN.UI helper can signal the hover chip show/hide state.
                 // Keep this visible without deciding placement.
                 _sharedOverviewFloatingHintVisible = visible;
-                ApplyPulvisNormalLayer();
+                ApplyPulseVisualNormalLayer();
             }
             catch
             {
             }
         }
 
-        private void ApplyPulvisNormalLayer()
+        private void ApplyPulseVisualNormalLayer()
         {
-            // Shared RigProfileE02 visibility-only helper.
-            // Keep the Pulvis visible at the approved neutral layer, without taking
+            // Shared EVLEREN.UI visibility-only helper.
+            // Keep the pulse panel visible at the approved neutral layer, without taking
             // placement/layout ownership away from the shared hover chip helpers.
             try
             {
-                if (PulvisPanel == null) return;
-                Panel.SetZIndex(PulvisPanel, 58);
+                if (PulseVisualPanel == null) return;
+                Panel.SetZIndex(PulseVisualPanel, 58);
             }
             catch
             {
             }
         }
 
-        private void ApplyPulvisBehindHoverLayer()
+        private void ApplyPulseVisualBehindHoverLayer()
         {
-            // Shared RigProfileE02 visibility-only helper: keep Pulvis visible,
+            // Shared EVLEREN.UI visibility-only helper: keep the pulse panel visible,
             // but explicitly behind the hover chip / hover hint.
             try
             {
-                if (PulvisPanel == null) return;
-                Panel.SetZIndex(PulvisPanel, 58);
+                if (PulseVisualPanel == null) return;
+                Panel.SetZIndex(PulseVisualPanel, 58);
             }
             catch
             {
             }
         }
 
-        private void RefreshPulvisIdlePanel()
+        private void RefreshPulseVisualIdlePanel()
         {
-            // Shared RigProfileE02 diagnostics only.
+            // Shared EVLEREN.UI diagnostics only.
             // Reads Setup Assistant mapping CSV + live SimHub EffectMap rows
             // so mapping-first diagnostics can show real output/channel coverage.
             try
             {
                 // The idle text is not refreshed during an active pulse, so the pulse display is
                 // not overwritten. The PulseEnded handler refreshes it once the pulse finishes.
-                if (PulvisPanel == null || PulvisPanel.IsPulseActive) return;
+                if (PulseVisualPanel == null || PulseVisualPanel.IsPulseActive) return;
 
-                PulvisMappingSummary summary = BuildPulvisMappingSummary();
+                PulseVisualMappingSummary summary = BuildPulseVisualMappingSummary();
                 // A remembered last pulse takes precedence over the mapping status line. After the
                 // first test pulse, the info line keeps showing that route until another pulse
                 // replaces it.
-                string info = !string.IsNullOrWhiteSpace(_pulvisLastRouteText)
-                    ? FormatPulvisPulseInfo(_pulvisLastZoneText, _pulvisLastRouteText)
+                string info = !string.IsNullOrWhiteSpace(_pulseVisualLastRouteText)
+                    ? FormatPulseVisualPulseInfo(_pulseVisualLastZoneText, _pulseVisualLastRouteText)
                     : summary.StatusLine;
 
-                PulvisPanel.SetIdleText(summary.PrimaryLine, info);
-                UpdatePulvisPanelVisibilityForRigMode();
+                PulseVisualPanel.SetIdleText(summary.PrimaryLine, info);
+                UpdatePulseVisualPanelVisibilityForRigMode();
             }
             catch
             {
             }
         }
 
-        private void UpdatePulvisPanelVisibilityForRigMode()
+        private void UpdatePulseVisualPanelVisibilityForRigMode()
         {
             // FOV mode needs more room for the Full FOV Top View / Flashlight panel.
-            // Pulvis is still available in everyday rig-routing mode, but it must not
+            // The pulse panel is still available in everyday rig-routing mode, but it must not
             // overlap the 3D FOV onboarding area when that view is open.
             try
             {
-                if (PulvisPanel == null) return;
+                if (PulseVisualPanel == null) return;
                 // This is collapsed, not hidden, so the panel gives its layout room back to the
                 // FOV view while that view is open.
-                PulvisPanel.Visibility = _rigFovViewVisible ? Visibility.Collapsed : Visibility.Visible;
+                PulseVisualPanel.Visibility = _rigFovViewVisible ? Visibility.Collapsed : Visibility.Visible;
             }
             catch
             {
             }
         }
 
-        private PulvisMappingSummary BuildPulvisMappingSummary()
+        private PulseVisualMappingSummary BuildPulseVisualMappingSummary()
         {
-            // Pulvis must answer two different questions:
+            // The pulse panel must answer two different questions:
             // 1) What did the approved route underline report the last time a
             //    physical bass device was actually fired?
             // 2) Is the Setup Assistant mapping/live SimHub routing ready?
             //
             // Keep those separate. Do not fire a separate startup/title-click bass
             // diagnostic. The bottom Fired/Fire line should be updated only by
-            // PulvisPanel.BeginPulse(...), called from the actual device request path.
-            PulvisMappingSummary summary = new PulvisMappingSummary();
+            // PulseVisualPanel.BeginPulse(...), called from the actual device request path.
+            PulseVisualMappingSummary summary = new PulseVisualMappingSummary();
 
             try
             {
@@ -396,7 +396,7 @@ namespace EVLEREN
                         // two devices counts twice. Because the set ignores case, "Shaker A|1" and
                         // "shaker a|1" count once.
                         deviceChannels.Add(device + "|" + channel.ToString(CultureInfo.InvariantCulture));
-                        AddPulvisDeviceChannel(deviceChannelMap, device, channel);
+                        AddPulseVisualDeviceChannel(deviceChannelMap, device, channel);
                         zones.Add(zone);
                     }
                 }
@@ -441,21 +441,21 @@ namespace EVLEREN
                 // channel was mapped. With neither, the summary keeps its defaults.
                 if (deviceChannels.Count > 0)
                 {
-                    string linked = FormatPulvisDeviceChannelLine(deviceChannelMap);
+                    string linked = FormatPulseVisualDeviceChannelLine(deviceChannelMap);
                     // The per-device line is preferred. The "N devices ::: M mapped channels"
                     // fallback is used only if formatting that line fails and returns empty.
                     summary.PrimaryLine = !string.IsNullOrWhiteSpace(linked)
                         ? linked
-                        : devices.Count.ToString(CultureInfo.InvariantCulture) + " " + PluralizePulvis("device", devices.Count)
-                            + " ::: " + deviceChannels.Count.ToString(CultureInfo.InvariantCulture) + " mapped " + PluralizePulvis("channel", deviceChannels.Count);
+                        : devices.Count.ToString(CultureInfo.InvariantCulture) + " " + PluralizePulseVisual("device", devices.Count)
+                            + " ::: " + deviceChannels.Count.ToString(CultureInfo.InvariantCulture) + " mapped " + PluralizePulseVisual("channel", deviceChannels.Count);
                     summary.StatusLine = liveOutputs > 0
                         ? "Live SimHub routing available. Right-click a mapped shaker to test."
                         : "Setup Assistant mapping loaded. Right-click a mapped shaker to test.";
                 }
                 else if (liveChannels > 0)
                 {
-                    summary.PrimaryLine = "SimHub live ::: " + liveOutputs.ToString(CultureInfo.InvariantCulture) + " " + PluralizePulvis("output", liveOutputs)
-                        + " / " + liveChannels.ToString(CultureInfo.InvariantCulture) + " routed " + PluralizePulvis("channel", liveChannels);
+                    summary.PrimaryLine = "SimHub live ::: " + liveOutputs.ToString(CultureInfo.InvariantCulture) + " " + PluralizePulseVisual("output", liveOutputs)
+                        + " / " + liveChannels.ToString(CultureInfo.InvariantCulture) + " routed " + PluralizePulseVisual("channel", liveChannels);
                     summary.StatusLine = "Live routing is readable. Run Setup Assistant to map physical shakers.";
                 }
             }
@@ -466,7 +466,7 @@ namespace EVLEREN
             return summary;
         }
 
-        private static void AddPulvisDeviceChannel(Dictionary<string, HashSet<int>> target, string device, int channel)
+        private static void AddPulseVisualDeviceChannel(Dictionary<string, HashSet<int>> target, string device, int channel)
         {
             try
             {
@@ -486,7 +486,7 @@ namespace EVLEREN
             }
         }
 
-        private static string FormatPulvisDeviceChannelLine(Dictionary<string, HashSet<int>> deviceChannels)
+        private static string FormatPulseVisualDeviceChannelLine(Dictionary<string, HashSet<int>> deviceChannels)
         {
             try
             {
@@ -504,15 +504,15 @@ namespace EVLEREN
             }
         }
 
-        private void SetPulvisTitleText(string text)
+        private void SetPulseVisualTitleText(string text)
         {
             try
             {
-                if (PulvisPanel != null)
+                if (PulseVisualPanel != null)
                 {
-                    PulvisPanel.SetIdleText(text, string.IsNullOrWhiteSpace(_pulvisLastRouteText)
-                        ? BuildPulvisMappingSummary().StatusLine
-                        : FormatPulvisPulseInfo(_pulvisLastZoneText, _pulvisLastRouteText));
+                    PulseVisualPanel.SetIdleText(text, string.IsNullOrWhiteSpace(_pulseVisualLastRouteText)
+                        ? BuildPulseVisualMappingSummary().StatusLine
+                        : FormatPulseVisualPulseInfo(_pulseVisualLastZoneText, _pulseVisualLastRouteText));
                 }
             }
             catch
@@ -520,12 +520,12 @@ namespace EVLEREN
             }
         }
 
-        private void UpdatePulvisTitleMarquee(bool force)
+        private void UpdatePulseVisualTitleMarquee(bool force)
         {
-            // No marquee in the shared Pulvis version.
+            // No marquee in the shared pulse panel version.
         }
 
-        private static string FormatPulvisPulseInfo(string zoneId, string routeText)
+        private static string FormatPulseVisualPulseInfo(string zoneId, string routeText)
         {
             try
             {
@@ -569,23 +569,23 @@ namespace EVLEREN
             }
         }
 
-        private static string PluralizePulvis(string singular, int count)
+        private static string PluralizePulseVisual(string singular, int count)
         {
             return count == 1 ? singular : singular + "s";
         }
 
-        private void BeginPulvisPulseVisualization(string zoneId, string routeText)
+        private void BeginPulseVisualization(string zoneId, string routeText)
         {
             try
             {
-                _pulvisPulseStartUtc = DateTime.UtcNow;
-                _pulvisPulseDurationSeconds = Math.Max(0.25, 0.75);
-                _pulvisActiveZoneText = RigSetupMappingCsv.NormalizeZoneId(zoneId);
-                _pulvisActiveRouteText = (routeText ?? string.Empty).Trim();
+                _pulseVisualPulseStartUtc = DateTime.UtcNow;
+                _pulseVisualPulseDurationSeconds = Math.Max(0.25, 0.75);
+                _pulseVisualActiveZoneText = RigSetupMappingCsv.NormalizeZoneId(zoneId);
+                _pulseVisualActiveRouteText = (routeText ?? string.Empty).Trim();
                 // The last zone and route are copied here so the idle panel and title refreshes
                 // keep showing this pulse after it ends.
-                _pulvisLastZoneText = _pulvisActiveZoneText;
-                _pulvisLastRouteText = _pulvisActiveRouteText;
+                _pulseVisualLastZoneText = _pulseVisualActiveZoneText;
+                _pulseVisualLastRouteText = _pulseVisualActiveRouteText;
 
                 try
                 {
@@ -599,32 +599,32 @@ namespace EVLEREN
 
                 try
                 {
-                    ApplyPulvisNormalLayer();
+                    ApplyPulseVisualNormalLayer();
                 }
                 catch
                 {
                 }
 
-                if (PulvisPanel != null)
-                    PulvisPanel.BeginPulse(BuildPulvisMappingSummary().PrimaryLine, FormatPulvisPulseInfo(_pulvisActiveZoneText, _pulvisActiveRouteText), _pulvisPulseDurationSeconds);
+                if (PulseVisualPanel != null)
+                    PulseVisualPanel.BeginPulse(BuildPulseVisualMappingSummary().PrimaryLine, FormatPulseVisualPulseInfo(_pulseVisualActiveZoneText, _pulseVisualActiveRouteText), _pulseVisualPulseDurationSeconds);
             }
             catch
             {
             }
         }
 
-        private void BeginPulvisAnthemVisualization(string zoneId, string routeText)
+        private void BeginAnthemVisualization(string zoneId, string routeText)
         {
             try
             {
-                _pulvisPulseStartUtc = DateTime.UtcNow;
+                _pulseVisualPulseStartUtc = DateTime.UtcNow;
                 // The stored duration is the whole sequence length, not a single note, so anything
                 // reading it spans all notes and gaps.
-                _pulvisPulseDurationSeconds = ComputeBelgianAnthemTotalSeconds();
-                _pulvisActiveZoneText = RigSetupMappingCsv.NormalizeZoneId(zoneId);
-                _pulvisActiveRouteText = (routeText ?? string.Empty).Trim();
-                _pulvisLastZoneText = _pulvisActiveZoneText;
-                _pulvisLastRouteText = _pulvisActiveRouteText;
+                _pulseVisualPulseDurationSeconds = ComputeBelgianAnthemTotalSeconds();
+                _pulseVisualActiveZoneText = RigSetupMappingCsv.NormalizeZoneId(zoneId);
+                _pulseVisualActiveRouteText = (routeText ?? string.Empty).Trim();
+                _pulseVisualLastZoneText = _pulseVisualActiveZoneText;
+                _pulseVisualLastRouteText = _pulseVisualActiveRouteText;
 
                 try
                 {
@@ -636,14 +636,14 @@ namespace EVLEREN
 
                 try
                 {
-                    ApplyPulvisNormalLayer();
+                    ApplyPulseVisualNormalLayer();
                 }
                 catch
                 {
                 }
 
-                if (PulvisPanel != null)
-                    PulvisPanel.BeginPulseSequence(BuildPulvisMappingSummary().PrimaryLine, FormatPulvisPulseInfo(_pulvisActiveZoneText, _pulvisActiveRouteText), BelgianAnthemDurationsSeconds, BelgianAnthemFrequenciesHz, BelgianAnthemGapsSeconds);
+                if (PulseVisualPanel != null)
+                    PulseVisualPanel.BeginPulseSequence(BuildPulseVisualMappingSummary().PrimaryLine, FormatPulseVisualPulseInfo(_pulseVisualActiveZoneText, _pulseVisualActiveRouteText), BelgianAnthemDurationsSeconds, BelgianAnthemFrequenciesHz, BelgianAnthemGapsSeconds);
             }
             catch
             {
@@ -688,23 +688,23 @@ namespace EVLEREN
             try
             {
                 string displayZone = RigSetupMappingCsv.NormalizeZoneId(zoneId);
-                PulvisMappingSummary summary = BuildPulvisMappingSummary();
-                if (PulvisPanel != null)
-                    PulvisPanel.ShowGestureProgress(string.IsNullOrWhiteSpace(summary.PrimaryLine) ? "Mapped outputs" : summary.PrimaryLine, "Hidden sequence gesture ::: " + Math.Max(1, Math.Min(7, count)).ToString(CultureInfo.InvariantCulture) + "/7" + (string.IsNullOrWhiteSpace(displayZone) ? string.Empty : " on " + displayZone), 0.75);
+                PulseVisualMappingSummary summary = BuildPulseVisualMappingSummary();
+                if (PulseVisualPanel != null)
+                    PulseVisualPanel.ShowGestureProgress(string.IsNullOrWhiteSpace(summary.PrimaryLine) ? "Mapped outputs" : summary.PrimaryLine, "Hidden sequence gesture ::: " + Math.Max(1, Math.Min(7, count)).ToString(CultureInfo.InvariantCulture) + "/7" + (string.IsNullOrWhiteSpace(displayZone) ? string.Empty : " on " + displayZone), 0.75);
             }
             catch
             {
             }
         }
 
-        private void UpdatePulvisWaveFrame()
+        private void UpdatePulseVisualWaveFrame()
         {
-            // No persistent ECG lane in the shared Pulvis design.
+            // No persistent ECG lane in the shared pulse panel design.
         }
 
-        private void DrawPulvisWave(double envelope, double phase, bool idle)
+        private void DrawPulseVisualWave(double envelope, double phase, bool idle)
         {
-            // No persistent ECG lane in the shared Pulvis design.
+            // No persistent ECG lane in the shared pulse panel design.
         }
 
         private void InitializeRigOverviewStatusHint()

@@ -287,7 +287,7 @@ namespace EVLEREN
                         _setupAssistantLastMapRefreshStampUtc = stamp;
                         TryInstallSharedRigOverview();
                         ApplySetupAssistantPhysicalMapToPluginOverview();
-                        RefreshPulvisIdlePanel();
+                        RefreshPulseVisualIdlePanel();
                     }
                     catch { }
                 };
@@ -298,7 +298,7 @@ namespace EVLEREN
                     {
                         TryInstallSharedRigOverview();
                         ApplySetupAssistantPhysicalMapToPluginOverview();
-                        RefreshPulvisIdlePanel();
+                        RefreshPulseVisualIdlePanel();
                         // The stamp is taken after the refresh so the next timer tick does not
                         // repeat the rebuild that was just done.
                         _setupAssistantLastMapRefreshStampUtc = GetSetupAssistantSharedStateStampForPluginOverview();
@@ -311,7 +311,7 @@ namespace EVLEREN
                         {
                             TryInstallSharedRigOverview();
                             ApplySetupAssistantPhysicalMapToPluginOverview();
-                            RefreshPulvisIdlePanel();
+                            RefreshPulseVisualIdlePanel();
                             _setupAssistantLastMapRefreshStampUtc = GetSetupAssistantSharedStateStampForPluginOverview();
                         }), System.Windows.Threading.DispatcherPriority.Loaded);
                     }
@@ -326,7 +326,7 @@ namespace EVLEREN
                         {
                             TryInstallSharedRigOverview();
                             ApplySetupAssistantPhysicalMapToPluginOverview();
-                            RefreshPulvisIdlePanel();
+                            RefreshPulseVisualIdlePanel();
                             _setupAssistantLastMapRefreshStampUtc = GetSetupAssistantSharedStateStampForPluginOverview();
                             if (!_setupAssistantMapRefreshTimer.IsEnabled)
                                 _setupAssistantMapRefreshTimer.Start();
