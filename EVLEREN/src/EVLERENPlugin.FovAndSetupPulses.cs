@@ -141,7 +141,7 @@ namespace EVLEREN
                 FlushDiagnosticWriterPeriodically(_suspLogWriter, _suspLogLineCount);
                 // After 200000 rows the file is closed. The next call opens a new file, so long
                 // sessions split into parts.
-                if (_suspLogLineCount >= 200000)
+                if (_suspLogLineCount >= SuspLogMaxLines)
                     CloseSuspensionLogWriter();
             }
             catch { }

@@ -267,7 +267,7 @@ namespace EVLEREN
 
                 // The file is capped at 200000 data rows, roughly 55 minutes at 60 rows per
                 // second. Closing here bounds the size of one file.
-                if (_replayLogLineCount >= 200000)
+                if (_replayLogLineCount >= ReplayLogMaxLines)
                     CloseReplayLogWriter();
             }
             catch
@@ -549,7 +549,7 @@ namespace EVLEREN
 
             // Safety: hard cap on single-session slip CSV size so forgotten
             // toggles cannot eat the disk.
-            if (_slipLogLineCount >= 200000)
+            if (_slipLogLineCount >= SlipLogMaxLines)
                 CloseSlipLogWriter();
         }
     }
