@@ -28,9 +28,9 @@ namespace EVLEREN.Core.Setup
 
         public RigSetupPulseBus()
         {
-            DurationSeconds = 0.75;
-            AttackFraction = 0.08;
-            HoldFraction = 0.32;
+            DurationSeconds = RigSetupPulseShape.DefaultDurationSeconds;
+            AttackFraction = RigSetupPulseShape.DefaultAttackFraction;
+            HoldFraction = RigSetupPulseShape.DefaultHoldFraction;
         }
 
         public string Queue(RigTestPulseRequest request, string acceptedRequestId)

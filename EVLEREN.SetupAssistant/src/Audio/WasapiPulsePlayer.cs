@@ -87,7 +87,7 @@ namespace EVLEREN.SetupAssistant.Audio
             var samples = new List<float>();
             for (int note = 0; note < notes; note++)
             {
-                double frequency = frequenciesHz[note] > 0 ? frequenciesHz[note] : 45.0;
+                double frequency = frequenciesHz[note] > 0 ? frequenciesHz[note] : RigSetupPulseShape.DefaultFrequencyHz;
                 int count = Math.Max(1, (int)Math.Round(format.SampleRate * Math.Max(0.05, Math.Min(10.0, durationsSeconds[note]))));
                 for (int i = 0; i < count; i++)
                 {

@@ -602,7 +602,7 @@ namespace EVLEREN.SetupAssistant.Audio
         private static double SanitizePulseFrequency(double frequencyHz)
         {
             if (double.IsNaN(frequencyHz) || double.IsInfinity(frequencyHz))
-                return 45.0;
+                return RigSetupPulseShape.DefaultFrequencyHz;
             if (frequencyHz < 25.0)
                 return 25.0;
             if (frequencyHz > 75.0)
