@@ -694,8 +694,7 @@ namespace EVLEREN.SetupAssistant
 
                 int installedCount = _installedZoneIds.Count;
                 int mappedCount = CountMappedInstalledZones();
-                string savedName = string.IsNullOrWhiteSpace(savedPath) ? "mapping CSV" : Path.GetFileName(savedPath);
-                MappingPromptText.Text = string.IsNullOrWhiteSpace(savedPath) ? "The mapping CSV could not be saved. Try Finish again." : "Mapping saved as " + savedName + ". Use SimHub Helper to inspect the map and finish Sound Output setup.";
+                MappingPromptText.Text = string.IsNullOrWhiteSpace(savedPath) ? "The mapping CSV could not be saved. Try Finish again." : "Mapping saved as " + Path.GetFileName(savedPath) + ". Use SimHub Helper to inspect the map and finish Sound Output setup.";
                 ClearActivePulseStatusText();
                 MappingStatusText.Text = mappedCount >= installedCount && installedCount > 0 ? "Finished: all selected shakers have saved mappings." : "Saved: " + mappedCount + " of " + installedCount + " selected shaker(s) mapped. You can select another output device and continue later.";
                 if (FinishMappingButton != null) FinishMappingButton.IsEnabled = mappedCount > 0;
